@@ -1,0 +1,9 @@
+namespace EvmeRo
+{
+    public class EngineGlobals
+    {
+        public EngineGlobals()
+        {
+        }
+    }
+}
