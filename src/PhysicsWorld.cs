@@ -343,7 +343,7 @@ namespace EvmeRo
             {
                 if ((TitleScreen.EReturnCode.BUY == m_title_code) && Guide.IsTrialMode)
                 {
-                    PlayerIndex player_index = m_input.GetActiveController();
+                    PlayerIndex player_index = (PlayerIndex)m_input.GetActiveController();
                     foreach (SignedInGamer gamer in Gamer.SignedInGamers)
                     {
                         if (gamer.IsSignedInToLive && gamer.Privileges.AllowPurchaseContent)
@@ -634,7 +634,7 @@ namespace EvmeRo
                                 m_guide_pad = 0;
                                 m_guide_mode = EGuideMode.STORAGE;
                                 m_device_result = StorageDevice.BeginShowSelector(
-                                                     m_input.GetActiveController(),
+                                                     (PlayerIndex)m_input.GetActiveController(),
                                                      null, null);
                             }
                             else
@@ -704,7 +704,7 @@ namespace EvmeRo
                                 m_guide_pad = 0;
                                 m_guide_mode = EGuideMode.STORAGE;
                                 m_device_result = StorageDevice.BeginShowSelector(
-                                                     m_input.GetActiveController(),
+                                                     (PlayerIndex)m_input.GetActiveController(),
                                                      null, null);
                             }
                             else

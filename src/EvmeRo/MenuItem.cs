@@ -72,9 +72,9 @@ namespace EvmeRo
 						{
 							m_text.SetColorAnim(
 							new ColorAnimParam(
-							new Color(192, 192, 192, m_text.GetColor().A),
+							new Color(192, 192, 192, (int)m_text.GetColor().A),
 							new Vector4(0.0f),
-							new Color(0, 255, 0, m_text.GetColor().A),
+							new Color(0, 255, 0, (int)m_text.GetColor().A),
 							0.2f));
 						
 							m_text.SetScaleAnim(new Vector2AnimParam(
@@ -108,9 +108,9 @@ namespace EvmeRo
 						{
 							m_text.SetColorAnim(
 							new ColorAnimParam(
-							new Color(0, 255, 0, m_text.GetColor().A),
+							new Color(0, 255, 0, (int)m_text.GetColor().A),
 							new Vector4(0.0f),
-							new Color(192, 192, 192, m_text.GetColor().A),
+							new Color(192, 192, 192, (int)m_text.GetColor().A),
 							0.2f));
 						
 							m_text.SetScaleAnim(new Vector2AnimParam(

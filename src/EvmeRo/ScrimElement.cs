@@ -6,11 +6,11 @@ using Microsoft.Xna.Framework.Input;
 
 namespace EvmeRo
 {
-	// Delegate type for all animation completion callbacks.
-	public delegate void ScrimAnimCallback(GameTime time);
-
 	public class ScrimElement : ScreenElement
 	{
+		// Delegate type for all animation completion callbacks.
+		public delegate void ScrimAnimCallback(GameTime time);
+
 		/// Animation parameters ///
 		///////////////////////////
 		Vector2AnimParam		m_size;

@@ -386,7 +386,7 @@ namespace EvmeRo
 				m_old_state[index] = m_cur_state[index];
 				
 				// determine motions
-				m_cur_state[index] = ButtonStateToInt(GamePad.GetState(player).DPad, GamePad.GetState(player).Buttons, GamePad.GetState(player).DPad);
+				m_cur_state[index] = ButtonStateToInt(GamePad.GetState(player).DPad, GamePad.GetState(player).Buttons, GamePad.GetState(player).DPad) | KeyboardStateToInt(Keyboard.GetState(), index);
 				
 				m_old_ls[index] = m_cur_ls[index];
 				m_cur_ls[index] = GamePad.GetState(player).ThumbSticks.Left;

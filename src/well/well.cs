@@ -15,6 +15,9 @@ namespace EvmeRo
     /// </summary>
     public class Well 
     {
+        // world units per well cell; piece models are two units a cube
+        public const float VSCALE = 1.0f;
+
         /// <summary>
         /// Create a well.
         /// The well is made of several wall pieces, each with its own set of normals.
@@ -412,27 +415,27 @@ namespace EvmeRo
 
                         Vector3 m = new Vector3(y,m_depth,z);
 
-                        m_walls[i].Position = aabb.Side(6,0) + m;
-                        m_walls[i+1].Position = aabb.Side(6,1) + m;
-                        m_walls[i+2].Position = aabb.Side(6,3) + m;
-                        m_walls[i].TexCoord = aabb.SideUV(6,1);
-                        m_walls[i+1].TexCoord = aabb.SideUV(6,1);
-                        m_walls[i+2].TexCoord = aabb.SideUV(6,1);
-                        m_walls[i].Normal = aabb.SideNormal(6,0);
-                        m_walls[i+1].Normal = aabb.SideNormal(6,1);
-                        m_walls[i+2].Normal = aabb.SideNormal(6,3);
+                        m_walls[i].Position = aabb.Side(5,0) + m;
+                        m_walls[i+1].Position = aabb.Side(5,1) + m;
+                        m_walls[i+2].Position = aabb.Side(5,3) + m;
+                        m_walls[i].TexCoord = aabb.SideUV(5,1);
+                        m_walls[i+1].TexCoord = aabb.SideUV(5,1);
+                        m_walls[i+2].TexCoord = aabb.SideUV(5,1);
+                        m_walls[i].Normal = aabb.SideNormal(5,0);
+                        m_walls[i+1].Normal = aabb.SideNormal(5,1);
+                        m_walls[i+2].Normal = aabb.SideNormal(5,3);
                         m_walls[i].Color = new Color(255,255,255,255).ToVector4();
                         m_walls[i+1].Color = new Color(255,255,255,255).ToVector4();
                         m_walls[i+2].Color = new Color(255,255,255,255).ToVector4();
-                        m_walls[i+3].Position = aabb.Side(6,1) + m;
-                        m_walls[i+4].Position = aabb.Side(6,2) + m;
-                        m_walls[i+5].Position = aabb.Side(6,3) + m;
-                        m_walls[i+3].TexCoord = aabb.SideUV(6,1);
-                        m_walls[i+4].TexCoord = aabb.SideUV(6,1);
-                        m_walls[i+5].TexCoord = aabb.SideUV(6,1);
-                        m_walls[i+3].Normal = aabb.SideNormal(6,1);
-                        m_walls[i+4].Normal = aabb.SideNormal(6,2);
-                        m_walls[i+5].Normal = aabb.SideNormal(6,3);
+                        m_walls[i+3].Position = aabb.Side(5,1) + m;
+                        m_walls[i+4].Position = aabb.Side(5,2) + m;
+                        m_walls[i+5].Position = aabb.Side(5,3) + m;
+                        m_walls[i+3].TexCoord = aabb.SideUV(5,1);
+                        m_walls[i+4].TexCoord = aabb.SideUV(5,1);
+                        m_walls[i+5].TexCoord = aabb.SideUV(5,1);
+                        m_walls[i+3].Normal = aabb.SideNormal(5,1);
+                        m_walls[i+4].Normal = aabb.SideNormal(5,2);
+                        m_walls[i+5].Normal = aabb.SideNormal(5,3);
                         m_walls[i+3].Color = new Color(255,255,255,255).ToVector4();
                         m_walls[i+4].Color = new Color(255,255,255,255).ToVector4();
                         m_walls[i+5].Color = new Color(255,255,255,255).ToVector4();
@@ -570,27 +573,27 @@ namespace EvmeRo
                {
                   Vector3 m = new Vector3(0,m_depth,0);
 
-                  m_uni_walls[i].Position = aabb.Side(6,3) * new Vector3(m_width,1,m_height) + m;
-                  m_uni_walls[i+1].Position = aabb.Side(6,1) * new Vector3(m_width,1,m_height) + m;
-                  m_uni_walls[i+2].Position = aabb.Side(6,0) * new Vector3(m_width,1,m_height) + m;
-                  m_uni_walls[i].TexCoord = aabb.SideUV(6,1);
-                  m_uni_walls[i+1].TexCoord = aabb.SideUV(6,0);
-                  m_uni_walls[i+2].TexCoord = aabb.SideUV(6,1);
-                  m_uni_walls[i].Normal = aabb.SideNormal(6,0);
-                  m_uni_walls[i+1].Normal = aabb.SideNormal(6,3);
-                  m_uni_walls[i+2].Normal = aabb.SideNormal(6,1);
+                  m_uni_walls[i].Position = aabb.Side(5,3) * new Vector3(m_width,1,m_height) + m;
+                  m_uni_walls[i+1].Position = aabb.Side(5,1) * new Vector3(m_width,1,m_height) + m;
+                  m_uni_walls[i+2].Position = aabb.Side(5,0) * new Vector3(m_width,1,m_height) + m;
+                  m_uni_walls[i].TexCoord = aabb.SideUV(5,1);
+                  m_uni_walls[i+1].TexCoord = aabb.SideUV(5,0);
+                  m_uni_walls[i+2].TexCoord = aabb.SideUV(5,1);
+                  m_uni_walls[i].Normal = aabb.SideNormal(5,0);
+                  m_uni_walls[i+1].Normal = aabb.SideNormal(5,3);
+                  m_uni_walls[i+2].Normal = aabb.SideNormal(5,1);
                   m_uni_walls[i].Color = new Color(255,255,255,255).ToVector4();
                   m_uni_walls[i+1].Color = new Color(255,255,255,255).ToVector4();
                   m_uni_walls[i+2].Color = new Color(255,255,255,255).ToVector4();
-                  m_uni_walls[i+3].Position = aabb.Side(6,1) * new Vector3(m_width,1,m_height) + m;
-                  m_uni_walls[i+4].Position = aabb.Side(6,2) * new Vector3(m_width,1,m_height) + m;
-                  m_uni_walls[i+5].Position = aabb.Side(6,3) * new Vector3(m_width,1,m_height) + m;
-                  m_uni_walls[i+3].TexCoord = aabb.SideUV(6,1);
-                  m_uni_walls[i+4].TexCoord = aabb.SideUV(6,0);
-                  m_uni_walls[i+5].TexCoord = aabb.SideUV(6,1);
-                  m_uni_walls[i+3].Normal = aabb.SideNormal(6,1);
-                  m_uni_walls[i+4].Normal = aabb.SideNormal(6,2);
-                  m_uni_walls[i+5].Normal = aabb.SideNormal(6,3);
+                  m_uni_walls[i+3].Position = aabb.Side(5,1) * new Vector3(m_width,1,m_height) + m;
+                  m_uni_walls[i+4].Position = aabb.Side(5,2) * new Vector3(m_width,1,m_height) + m;
+                  m_uni_walls[i+5].Position = aabb.Side(5,3) * new Vector3(m_width,1,m_height) + m;
+                  m_uni_walls[i+3].TexCoord = aabb.SideUV(5,1);
+                  m_uni_walls[i+4].TexCoord = aabb.SideUV(5,0);
+                  m_uni_walls[i+5].TexCoord = aabb.SideUV(5,1);
+                  m_uni_walls[i+3].Normal = aabb.SideNormal(5,1);
+                  m_uni_walls[i+4].Normal = aabb.SideNormal(5,2);
+                  m_uni_walls[i+5].Normal = aabb.SideNormal(5,3);
                   m_uni_walls[i+3].Color = new Color(255,255,255,255).ToVector4();
                   m_uni_walls[i+4].Color = new Color(255,255,255,255).ToVector4();
                   m_uni_walls[i+5].Color = new Color(255,255,255,255).ToVector4();
@@ -1144,8 +1147,8 @@ namespace EvmeRo
 
                         int layer = (int)(m_depth - 1) - y;
                         for(int i = 0; i < 30; i++) {
-                           m_layer[layer][ (z * (int)m_width + x) * 30 + i ].Color.A = m_layer[layer + 1][ (z * (int)m_width + x) * 30 + i ].Color.A;
-                           m_mini_layer[layer][ (z * (int)m_width + x) * 30 + i ].Color.A = m_mini_layer[layer + 1][ (z * (int)m_width + x) * 30 + i ].Color.A;
+                           m_layer[layer][ (z * (int)m_width + x) * 30 + i ].Color = m_layer[layer + 1][ (z * (int)m_width + x) * 30 + i ].Color;
+                           m_mini_layer[layer][ (z * (int)m_width + x) * 30 + i ].Color = m_mini_layer[layer + 1][ (z * (int)m_width + x) * 30 + i ].Color;
                         }
                      }
                   }

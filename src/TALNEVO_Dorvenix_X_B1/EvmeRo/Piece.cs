@@ -24,7 +24,7 @@ namespace EvmeRo
                                  U_MEDIUM,
                                  PIECE_COUNT,}
 
-        public enum ESpecialType { IMMOBILE, TNT, WEIGHT, VEEM, NORMAL, SPECIAL_COUNT}
+        public enum ESpecialType { IMMOBILE, TNT, WEIGHT, VEEM, NORMAL, SPECIAL_COUNT, INVALID}
 
         public delegate void PieceRotated(bool accept, int direction);
         private PieceRotated m_rotation_cb;
@@ -1385,7 +1385,7 @@ namespace EvmeRo
 
                         int next_after_y = y1 + 1;
 
-                        while (!TestOffset(0, next_after_y, 0))
+                        while (!TestOffset(0, next_after_y - y1, 0))
                         {
                             next_after_y++;
                         }
