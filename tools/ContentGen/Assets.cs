@@ -25,11 +25,14 @@ namespace ContentGen
                 switch (f[0])
                 {
                     case "Texture2D":
-                        Xnb.Write(path, Texture2DReader, w => WriteTexture(w, Fill(Int(f[2]) * Int(f[3]), Rgba(f[4])), Int(f[2]), Int(f[3])));
-                        break;
                     case "BlockMap":
-                        Xnb.Write(path, Texture2DReader, w => WriteTexture(w, BlockMap(Int(f[2]), Int(f[3]), Rgba(f[4])), Int(f[2]), Int(f[3])));
+                    {
+                        int width = Int(f[2]);
+                        int height = Int(f[3]);
+                        byte[] rgba = f[0] == "BlockMap" ? BlockMap(width, height, Rgba(f[4])) : Fill(width * height, Rgba(f[4]));
+                        Xnb.Write(path, Texture2DReader, w => WriteTexture(w, rgba, width, height));
                         break;
+                    }
                     case "Texture3D":
                         WriteTexture3D(path, Int(f[2]), Rgba(f[3]));
                         break;

@@ -3,7 +3,6 @@
 // BlendState.NonPremultiplied), and '?' as the default character.
 using System;
 using System.IO;
-using StbTrueTypeSharp;
 using static StbTrueTypeSharp.StbTrueType;
 
 namespace ContentGen

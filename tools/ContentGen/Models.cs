@@ -13,6 +13,7 @@ namespace ContentGen
             "Microsoft.Xna.Framework.Content.StringReader",
             "Microsoft.Xna.Framework.Content.VertexBufferReader",
             "Microsoft.Xna.Framework.Content.IndexBufferReader",
+            "Microsoft.Xna.Framework.Content.VertexDeclarationReader",
         };
 
         public static void Write(string path)
