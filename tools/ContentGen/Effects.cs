@@ -125,12 +125,12 @@ namespace ContentGen
             foreach (string row in Table)
             {
                 string[] f = row.Split(' ');
-                byte[] mgfx = Build(f[1], f[2..]);
+                byte[] mgfx = Build(f[0], f[1], f[2..]);
                 Xnb.Write(Path.Combine(dir, f[0] + ".xnb"), Reader, w => { w.Write(mgfx.Length); w.Write(mgfx); });
             }
         }
 
-        static byte[] Build(string program, string[] parameters)
+        static byte[] Build(string name, string program, string[] parameters)
         {
             var names = new List<string>();
             var types = new List<string>();
@@ -162,9 +162,12 @@ namespace ContentGen
                 WriteBuffer(w, "ps_uniforms_vec4", 16, new[] { colour }, new[] { 0 });
             }
 
-            // Shaders: 0 vertex, 1 pixel (sampler ps_s0 reads Diffuse on texture slot 0).
+            // Shaders: 0 vertex, 1 pixel (sampler ps_s0 reads Diffuse on texture slot 0). MonoGame links one GL
+            // program per distinct pair of shader texts and reads the attribute locations into the Shader objects
+            // of the first effect only, so the effect's name in a comment keeps each effect's text distinct.
             w.Write(2);
-            string defines = (mesh ? "#define MESH\n" : "") + (program != "M" ? "#define VERTEX_COLOR\n" : "");
+            string defines = "// " + name + "\n" + (mesh ? "#define MESH\n" : "")
+                + (program != "M" ? "#define VERTEX_COLOR\n" : "");
             WriteShader(w, true, defines + VertexSource, -1, new byte[] { 0 });
             WriteShader(w, false, (colour >= 0 ? "#define DIFFUSE_COLOR\n" : "") + PixelSource,
                 names.IndexOf("Diffuse"), colour >= 0 ? new byte[] { 1 } : new byte[0]);
