@@ -17,6 +17,7 @@ namespace EvmeRo
       {
          Components.Add( new GamerServicesComponent( this ) );
          m_gfx = new GraphicsDeviceManager( this );
+         m_gfx.DeviceCreated += ClearDepthFix.Apply;
          m_gfx.PreferredBackBufferWidth = 1280;
          m_gfx.PreferredBackBufferHeight = 720;
          m_content = Content;
