@@ -24,10 +24,27 @@ namespace AardBloxX.Tests
             h.RunUntil(() => h.Text("press_start") != null, 15, "Press Start");
             h.Run(2, true);
             Assert.NotNull(h.Screen.GetSpriteElement("titleblox"));
-            GraphicsDevice gd = m_fixture.Game.GraphicsDevice;
-            Color[] px = new Color[1280 * 720];
-            gd.GetBackBufferData(px);
-            using (var t = new Texture2D(gd, 1280, 720)) { t.SetData(px); using (var f = File.Create("/tmp/bb.png")) t.SaveAsPng(f, 1280, 720); }
+        }
+
+        static void Dump(Texture2D t, string name)
+        {
+            using (var f = File.Create("/tmp/" + name + ".png")) t.SaveAsPng(f, t.Width, t.Height);
+        }
+
+        [Fact]
+        public void NewGameLoadsTheSaveShowsHelpAndStartsTheQuickGame()
+        {
+            Harness h = new Harness(m_fixture);
+            h.ToTitle();
+            h.Press(Keys.A);
+            h.RunUntil(() => h.Text("pause_text") == "Press the A button to continue.", 10, "the help screen");
+            h.Press(Keys.A);
+            h.Run(1, true);
+            MainGameplay game = h.World_<MainGameplay>("m_gameplay");
+            Assert.NotNull(game);
+            Dump(Harness.Get<RenderTarget2D>(game, "m_sprite_well_target"), "well");
+            Dump(Harness.Get<RenderTarget2D>(game, "m_sprite_mini_well_target"), "mini");
+            Dump(Harness.Get<RenderTarget2D>(game, "m_sprite_next_target"), "next");
         }
     }
 }

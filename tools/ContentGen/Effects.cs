@@ -11,9 +11,11 @@ namespace ContentGen
     {
         const string Reader = "Microsoft.Xna.Framework.Content.EffectReader";
 
-        // Name, program, parameters. Programs: S sprite quad (texel * vertex colour); M mesh coloured by
+        // Name, program, parameters. Programs: S sprite quad (texel * vertex colour); E the same for the edge
+        // effects, whose DiffuseColor is the colour of the edges they would draw, not a tint; M mesh coloured by
         // DiffuseColor (the models carry no vertex colour); W mesh coloured by vertex colour * DiffuseColor
-        // (the well, whose empty cells have vertex alpha 0). Where DiffuseColor is listed the pixel colour is
+        // (the well, whose empty cells have vertex alpha 0). Clear pixels are discarded, so that they leave the
+        // depth buffer alone: empty well cells hide nothing. Where DiffuseColor is listed the pixel colour is
         // also multiplied by it; it starts as (1,1,1,1).
         // Types: f float, f2/f3/f4 floatN, m float4x4, t2 Texture2D, t3 Texture3D.
         const string Plain = "Diffuse:t2 Transform:m";
@@ -25,8 +27,8 @@ namespace ContentGen
         static readonly string[] Table =
         {
             "sprite S " + Plain,
-            "titleedge S " + Fx + " DiffuseColor:f4",
-            "pieceedge S " + Fx + " DiffuseColor:f4",
+            "titleedge E " + Fx + " DiffuseColor:f4",
+            "pieceedge E " + Fx + " DiffuseColor:f4",
             "hblur S " + Fx + " Dimensions:f2",
             "vblur S " + Fx + " Dimensions:f2",
             "wobbly S " + Fx + " CosAmount:f CosWidth:f CosWavelength:f CosBottomTop:f2 NoiseAmount:f"
@@ -116,6 +118,10 @@ namespace ContentGen
             #ifdef DIFFUSE_COLOR
                 gl_FragColor *= ps_uniforms_vec4[0];
             #endif
+                if (gl_FragColor.a == 0.0)
+                {
+                    discard;
+                }
             }
 
             """;
@@ -140,9 +146,9 @@ namespace ContentGen
                 names.Add(nt[0]);
                 types.Add(nt[1]);
             }
-            bool mesh = program != "S";
+            bool mesh = program != "S" && program != "E";
             int transform = names.IndexOf("Transform");
-            int colour = names.IndexOf("DiffuseColor");
+            int colour = program == "E" ? -1 : names.IndexOf("DiffuseColor");
 
             var body = new MemoryStream();
             var w = new BinaryWriter(body, Encoding.UTF8);
