@@ -995,12 +995,39 @@ namespace EvmeRo
         /// Clears the preview blocks.
         /// </summary>
         public void ClearPreview() {
+            Color clear = new Color(0,0,0,0);
+            int slab = (int)m_width * (int)m_height;
+
+            for(int index = 0; index < m_preview.Length; index++) {
+               if(m_preview[index] && !m_blocks[index]) {
+                  for(int i = 0; i < 30; i++) {
+                     m_layer[(int)(m_depth - 1) - index / slab][ (index % slab) * 30 + i ].Color = clear;
+                  }
+               }
+               m_preview[index] = false;
+            }
         }
 
         /// <summary>
         /// Sets a preview block.
         /// </summary>
         public void SetPreview(int x, int y, int z, bool immobile, Color color) {
+            if(x < 0 || y < 0 || z < 0) return;
+            if(x >= m_width || z >= m_height || y >= m_depth) return;
+
+            int index = y * (int)m_width * (int)m_height + z * (int)m_width + x;
+            if(m_blocks[index]) return;
+            m_preview[index] = true;
+
+            if(immobile) {
+               color.R = color.G = color.B = 32;
+            }
+            color.A = 64;
+
+            int layer = (int)(m_depth - 1) - y;
+            for(int i = 0; i < 30; i++) {
+               m_layer[layer][ (z * (int)m_width + x) * 30 + i ].Color = color;
+            }
         }
 
         /// <summary>

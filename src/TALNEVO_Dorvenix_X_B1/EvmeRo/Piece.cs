@@ -1161,14 +1161,14 @@ namespace EvmeRo
             int current_y = m_curr.m_y;
             int next_y = current_y + 1;
 
-            while (!TestOffset(0, next_y, 0))
+            while (!TestOffset(0, next_y - current_y, 0))
             {
                 next_y++;
             }
 
             next_y--;
 
-            SetIntoPreview(next_y);
+            SetIntoPreview(next_y - current_y);
         }
 
         private bool m_disposed;
