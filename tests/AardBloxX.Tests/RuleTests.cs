@@ -142,26 +142,35 @@ namespace AardBloxX.Tests
         }
 
         [Fact]
-        public void HardDropAfterFallingLandsOnTheFloorAndScoresTheRowsLeft()
+        public void AfterFallingThePreviewAndTheHardDropBothStopOnTheBlocksBelow()
         {
             Harness h = new Harness(m_fixture);
             MainGameplay game = QuickGame(h);
             Piece piece = Harness.Get<Piece>(game, "m_piece");
-            h.Run(4.5f);
+            Well well = Harness.Get<Well>(game, "m_well");
+            h.Run(6.5f);
             int y = Harness.Get<int>(Harness.Get<object>(piece, "m_curr"), "m_y");
-            Assert.True(y > 0);
+            Assert.True(y >= 3);
+            List<Point3> cells = Cells(piece);
+            int lowest = 0;
+            foreach (Point3 cell in cells)
+                lowest = System.Math.Max(lowest, cell.Y);
+            foreach (Point3 cell in cells)
+                well.SetBlock(cell.X, lowest + 2, cell.Z, false, Color.Gray);
+            piece.CalculateWellImpact();
             int rows = 1;
             while (!piece.TestOffset(0, rows, 0))
                 rows++;
+            Assert.Equal(2, rows);
+            foreach (Point3 cell in cells)
+                Assert.Equal(64, CellColor(well, cell.X, cell.Y + rows - 1, cell.Z).A);
             LevelData level = Harness.Get<LevelData>(game, "m_level_data");
             int score = level.GetStageScore();
-            int cubes = Cells(piece).Count;
 
             h.Press(Keys.Space);
-            Assert.Equal(score + rows * cubes, level.GetStageScore());
+            Assert.Equal(score + rows * cells.Count, level.GetStageScore());
             h.RunUntil(() => piece.Done(), 2, "the piece to land");
             Assert.Equal(y + rows - 1, Harness.Get<int>(Harness.Get<object>(piece, "m_curr"), "m_y"));
-            Assert.True(piece.TestOffset(0, 1, 0));
         }
     }
 }
