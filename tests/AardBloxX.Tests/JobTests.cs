@@ -158,6 +158,8 @@ namespace AardBloxX.Tests
         [Fact]
         public void GameOverWaitsForTheFailSoundShowsYouLoseAndSaves()
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(SavePath));
+            File.WriteAllBytes(SavePath, new byte[] { 0, 0, 0, 0, 0, 0, 4, 4, 16, 0, 0, 0, 20, 1, 0, 0, 0, 0 });
             Harness h = new Harness(m_fixture);
             MainGameplay game = QuickGame(h);
             for (int drops = 0; !game.Disposing(); drops++)
@@ -178,6 +180,7 @@ namespace AardBloxX.Tests
             Assert.False(audio.IsPlaying("Fail"));
             h.RunUntil(() => h.Text("msg") == "You Lose!", 5, "You Lose!");
             int score = game.GetHiScore();
+            Assert.True(score > 0);
             h.Press(Keys.A);
             h.RunUntil(() => h.World_<TitleScreen>("m_title") != null, 5, "the title");
             h.Run(1);
