@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using EvmeRo;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
@@ -101,12 +102,14 @@ namespace AardBloxX.Tests
             Step();
         }
 
-        // runs until the condition holds, or fails after the limit
+        // runs until the condition holds, or fails after the limit; each frame also lets real time pass,
+        // since the save's file reads and writes complete on their own threads
         public void RunUntil(Func<bool> done, float limit, string what)
         {
             for (float t = 0; !done(); t += Frame)
             {
                 Assert.True(t < limit, "timed out waiting for " + what);
+                Thread.Sleep(5);
                 Step(Frame, false);
             }
             Step();
