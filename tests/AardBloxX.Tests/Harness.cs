@@ -147,5 +147,16 @@ namespace AardBloxX.Tests
             RunUntil(() => World_<TitleScreen>("m_title") != null, 5, "the title");
             Run(1);
         }
+
+        // New Game on the title, through the help screen, into the quick game
+        public MainGameplay QuickGame()
+        {
+            ToTitle();
+            Press(Keys.A);
+            RunUntil(() => Text("pause_text") == "Press the A button to continue.", 10, "the help screen");
+            Press(Keys.A);
+            Run(0.5f, true);
+            return World_<MainGameplay>("m_gameplay");
+        }
     }
 }

@@ -30,16 +30,6 @@ namespace AardBloxX.Tests
             return Harness.Get<string>(Harness.Get<UIMenu>(h.World_<TitleScreen>("m_title"), "m_title_menu"), "m_focus_id");
         }
 
-        private static MainGameplay QuickGame(Harness h)
-        {
-            h.ToTitle();
-            h.Press(Keys.A);
-            h.RunUntil(() => h.Text("pause_text") == "Press the A button to continue.", 10, "the help screen");
-            h.Press(Keys.A);
-            h.Run(0.5f, true);
-            return h.World_<MainGameplay>("m_gameplay");
-        }
-
         private static string State(MainGameplay game)
         {
             return Harness.Get<object>(game, "m_state").ToString();
@@ -100,7 +90,7 @@ namespace AardBloxX.Tests
         public void NewGameMakesTheSaveShowsHelpAndStartsTheQuickGame()
         {
             Harness h = new Harness(m_fixture);
-            MainGameplay game = QuickGame(h);
+            MainGameplay game = h.QuickGame();
             Assert.True(File.Exists(SavePath));
             Assert.Equal("GAMEPLAY", State(game));
             LevelData level = Harness.Get<LevelData>(game, "m_level_data");
@@ -112,7 +102,7 @@ namespace AardBloxX.Tests
         public void PlayMovesRotatesAndDropsPiecesIntoTheWell()
         {
             Harness h = new Harness(m_fixture);
-            MainGameplay game = QuickGame(h);
+            MainGameplay game = h.QuickGame();
             Piece piece = Harness.Get<Piece>(game, "m_piece");
             int x = Harness.Get<int>(Harness.Get<object>(piece, "m_curr"), "m_x");
             int expected = piece.TestOffset(1, 0, 0) ? x : x + 1;
@@ -139,7 +129,7 @@ namespace AardBloxX.Tests
         public void PauseResumesOrQuitsToTheTitle()
         {
             Harness h = new Harness(m_fixture);
-            MainGameplay game = QuickGame(h);
+            MainGameplay game = h.QuickGame();
             h.Press(Keys.P);
             h.Run(1, true);
             Assert.Equal("PAUSED", State(game));
@@ -161,7 +151,7 @@ namespace AardBloxX.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(SavePath));
             File.WriteAllBytes(SavePath, new byte[] { 0, 0, 0, 0, 0, 0, 4, 4, 16, 0, 0, 0, 20, 1, 0, 0, 0, 0 });
             Harness h = new Harness(m_fixture);
-            MainGameplay game = QuickGame(h);
+            MainGameplay game = h.QuickGame();
             for (int drops = 0; !game.Disposing(); drops++)
             {
                 Assert.True(drops < 400, "the well never filled");
@@ -196,7 +186,7 @@ namespace AardBloxX.Tests
             byte[] record = { 0, 1, 0x86, 0xA0, 5, 2, 5, 6, 12, 3, 5, 2, 15, 0, 0, 0, 0x30, 0x39 };
             File.WriteAllBytes(SavePath, record);
             Harness h = new Harness(m_fixture);
-            MainGameplay game = QuickGame(h);
+            MainGameplay game = h.QuickGame();
             Assert.Equal(12345, game.GetHiScore());
             OptionsData advanced = h.World_<OptionsData>("m_advanced_options_data");
             Assert.Equal(100000, h.World_<int>("m_advanced_score"));

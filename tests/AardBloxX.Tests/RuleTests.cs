@@ -20,16 +20,6 @@ namespace AardBloxX.Tests
             m_fixture = fixture;
         }
 
-        private static MainGameplay QuickGame(Harness h)
-        {
-            h.ToTitle();
-            h.Press(Keys.A);
-            h.RunUntil(() => h.Text("pause_text") == "Press the A button to continue.", 10, "the help screen");
-            h.Press(Keys.A);
-            h.Step();
-            return h.World_<MainGameplay>("m_gameplay");
-        }
-
         private static Color CellColor(Well well, int x, int y, int z)
         {
             List<VertexPositionColorTexture[]> layers = Harness.Get<List<VertexPositionColorTexture[]>>(well, "m_layer");
@@ -62,7 +52,7 @@ namespace AardBloxX.Tests
         public void FullSlabClearsAndTheBlocksAboveMoveDownWithTheirColour()
         {
             Harness h = new Harness(m_fixture);
-            MainGameplay game = QuickGame(h);
+            MainGameplay game = h.QuickGame();
             Well well = Harness.Get<Well>(game, "m_well");
             int bottom = (int)well.Depth - 1;
             for (int x = 0; x < well.Width; x++)
@@ -86,7 +76,7 @@ namespace AardBloxX.Tests
         public void EveryFifthSlabRaisesTheStageAndSpeedsTheDrop()
         {
             Harness h = new Harness(m_fixture);
-            MainGameplay game = QuickGame(h);
+            MainGameplay game = h.QuickGame();
             LevelData level = Harness.Get<LevelData>(game, "m_level_data");
             float rate = level.GetDropRate();
             for (int slab = 0; slab < 4; slab++)
@@ -102,7 +92,7 @@ namespace AardBloxX.Tests
         public void MovesAndRotationsIntoWallsOrBlocksAreRefused()
         {
             Harness h = new Harness(m_fixture);
-            MainGameplay game = QuickGame(h);
+            MainGameplay game = h.QuickGame();
             Well well = Harness.Get<Well>(game, "m_well");
             ContentManager content = m_fixture.Game.Content;
             OptionsData options = Harness.Get<OptionsData>(game, "m_options");
@@ -145,7 +135,7 @@ namespace AardBloxX.Tests
         public void AfterFallingThePreviewAndTheHardDropBothStopOnTheBlocksBelow()
         {
             Harness h = new Harness(m_fixture);
-            MainGameplay game = QuickGame(h);
+            MainGameplay game = h.QuickGame();
             Piece piece = Harness.Get<Piece>(game, "m_piece");
             Well well = Harness.Get<Well>(game, "m_well");
             h.Run(6.5f);
