@@ -254,7 +254,11 @@ namespace AardBloxX.Tests
                     Assert.Equal(pick[1], level.GetHUDIndex());
                     Assert.Equal("GAMEPLAY", State(game));
                     if (level.GetEffectType() == LevelData.EWellEffect.TUNNEL)
-                        Assert.NotNull(Harness.Get<Tunnel>(game, "m_tunnel1"));
+                    {
+                        Color[] tunnel = new Color[512 * 512];
+                        Harness.Get<Microsoft.Xna.Framework.Graphics.RenderTarget2D>(game, "m_sprite_tunnel1_target").GetData(tunnel);
+                        Assert.Equal(new Color(64, 64, 255, 255), tunnel[256 * 512 + 256]);
+                    }
                     h.Press(Keys.P);
                     h.Hold(Keys.W, Keys.S);
                     h.Release();
