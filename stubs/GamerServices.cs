@@ -26,14 +26,14 @@ namespace Microsoft.Xna.Framework.GamerServices
 
     public abstract class Gamer
     {
-        private static readonly SignedInGamerCollection s_signed_in_gamers =
-            new SignedInGamerCollection(new SignedInGamer(PlayerIndex.One));
+        private static readonly List<SignedInGamer> s_signed_in_gamers =
+            new List<SignedInGamer> { new SignedInGamer(PlayerIndex.One) };
 
         internal Gamer()
         {
         }
 
-        public static SignedInGamerCollection SignedInGamers
+        public static List<SignedInGamer> SignedInGamers
         {
             get
             {
@@ -75,30 +75,6 @@ namespace Microsoft.Xna.Framework.GamerServices
             {
                 return m_privileges;
             }
-        }
-    }
-
-    // Read-only list of the signed-in gamers: Count and foreach.
-    public sealed class SignedInGamerCollection
-    {
-        private readonly List<SignedInGamer> m_gamers;
-
-        internal SignedInGamerCollection(params SignedInGamer[] gamers)
-        {
-            m_gamers = new List<SignedInGamer>(gamers);
-        }
-
-        public int Count
-        {
-            get
-            {
-                return m_gamers.Count;
-            }
-        }
-
-        public IEnumerator<SignedInGamer> GetEnumerator()
-        {
-            return m_gamers.GetEnumerator();
         }
     }
 
