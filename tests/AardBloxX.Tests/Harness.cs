@@ -158,5 +158,16 @@ namespace AardBloxX.Tests
             Run(0.5f, true);
             return World_<MainGameplay>("m_gameplay");
         }
+
+        // drops special pieces (weights and immobile blocks) until an ordinary one falls
+        public Piece NormalPiece(MainGameplay game)
+        {
+            while (Get<Piece>(game, "m_piece").GetSpecialType() != Piece.ESpecialType.NORMAL)
+            {
+                Press(Keys.Space);
+                Run(1);
+            }
+            return Get<Piece>(game, "m_piece");
+        }
     }
 }

@@ -103,7 +103,7 @@ namespace AardBloxX.Tests
         {
             Harness h = new Harness(m_fixture);
             MainGameplay game = h.QuickGame();
-            Piece piece = Harness.Get<Piece>(game, "m_piece");
+            Piece piece = h.NormalPiece(game);
             int x = Harness.Get<int>(Harness.Get<object>(piece, "m_curr"), "m_x");
             int expected = piece.TestOffset(1, 0, 0) ? x : x + 1;
             h.Press(Keys.Right);

@@ -136,7 +136,7 @@ namespace AardBloxX.Tests
         {
             Harness h = new Harness(m_fixture);
             MainGameplay game = h.QuickGame();
-            Piece piece = Harness.Get<Piece>(game, "m_piece");
+            Piece piece = h.NormalPiece(game);
             Well well = Harness.Get<Well>(game, "m_well");
             h.Run(6.5f);
             int y = Harness.Get<int>(Harness.Get<object>(piece, "m_curr"), "m_y");
