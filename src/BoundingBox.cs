@@ -243,16 +243,16 @@ namespace EvmeRo
                     switch (corner)
                     {
                         case 0:
-                            re = new Vector3(+1, 0, +1);
+                            re = new Vector3(+1, 0, -1);
                             break;
                         case 1:
-                            re = new Vector3(0, 0, +1);
+                            re = new Vector3(0, 0, -1);
                             break;
                         case 2:
-                            re = new Vector3(0, +1, +1);
+                            re = new Vector3(0, +1, -1);
                             break;
                         case 3:
-                            re = new Vector3(+1, +1, +1);
+                            re = new Vector3(+1, +1, -1);
                             break;
                     }
                     break;
@@ -260,16 +260,16 @@ namespace EvmeRo
                     switch (corner)
                     {
                         case 0:
-                            re = new Vector3(1, 0, -1);
+                            re = new Vector3(1, 0, +1);
                             break;
                         case 1:
-                            re = new Vector3(0, 0, -1);
+                            re = new Vector3(0, 0, +1);
                             break;
                         case 2:
-                            re = new Vector3(0, 1, -1);
+                            re = new Vector3(0, 1, +1);
                             break;
                         case 3:
-                            re = new Vector3(1, 1, -1);
+                            re = new Vector3(1, 1, +1);
                             break;
                     }
                     break;

@@ -8,12 +8,12 @@ namespace EvmeRo
    {
       public int GetWidth()
       {
-         return (int)m_dims.Get().Y;
+         return (int)m_dims.Get().X;
       }
 
       public int GetHeight()
       {
-         return (int)m_dims.Get().X;
+         return (int)m_dims.Get().Y;
       }
 
       public void SetParent( ScreenElementMgr mgr )

@@ -719,7 +719,7 @@ namespace EvmeRo
                                 m_batty_gfx = null;
                                 m_screen_element_mgr.DestroyScreenElement("battyblox");
 
-                                if (m_no_save == false)
+                                if ((m_no_save == false) && (m_card_valid == ECardSelectValid.CARD_VALID))
                                 {
                                     m_advanced_options_data.SetBlockTexture((int)m_save_bytes[4]);
                                     m_advanced_options_data.SetBlockTint((int)m_save_bytes[5]);
@@ -1064,6 +1064,7 @@ namespace EvmeRo
                             m_game_data.Close();
                             m_game_data.Dispose();
                             m_game_data = null;
+                            m_storage_container.Dispose();
                             m_storage_container = null;
                             m_io_state = EIOState.ENDING;
                             SaveStep("");

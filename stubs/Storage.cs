@@ -5,6 +5,8 @@
 // - A container is a real folder named by its display name, under the user's
 //   local application data folder (on Linux this follows XDG_DATA_HOME). Its
 //   files are real files, so a save written in one run loads in the next.
+//   Each file is written when its stream closes, so disposing a container
+//   has nothing left to commit.
 using System;
 using System.IO;
 using System.Threading.Tasks;
@@ -45,7 +47,7 @@ namespace Microsoft.Xna.Framework.Storage
         }
     }
 
-    public sealed class StorageContainer
+    public sealed class StorageContainer : IDisposable
     {
         private readonly string m_path;
 
@@ -62,6 +64,10 @@ namespace Microsoft.Xna.Framework.Storage
         public Stream OpenFile(string file, FileMode fileMode)
         {
             return File.Open(Path.Combine(m_path, file), fileMode);
+        }
+
+        public void Dispose()
+        {
         }
     }
 }

@@ -150,7 +150,7 @@ namespace EvmeRo
             }
             if (m_velocity.Length() != 0)
             {
-                Vector3 pos = m_view.Translation;
+                Vector3 pos = Matrix.Invert(m_basis).Translation;
                 pos += m_velocity * (time.ElapsedGameTime.Milliseconds / 1000.0f);
                 LookAt(pos, m_look);
             }
@@ -174,7 +174,7 @@ namespace EvmeRo
             }
             if (m_velocity.Length() != 0)
             {
-                Vector3 pos = m_view.Translation;
+                Vector3 pos = Matrix.Invert(m_basis).Translation;
                 pos += m_velocity * (time.ElapsedGameTime.Milliseconds / 1000.0f);
                 LookAt(pos, m_look);
             }

@@ -265,21 +265,21 @@ namespace EvmeRo
 				case 0:
 				{
 					float rotation = m_rot_x.Get();
-					rotation += (float)time.TotalGameTime.TotalSeconds * m_direction; 
+					rotation += (float)time.ElapsedGameTime.TotalSeconds * m_direction; 
 					m_rot_x.OverrideDest(rotation);
 					m_rot_x.OverrideCurr(rotation);
 				} break;
 				case 1:
 				{
 					float rotation = m_rot_y.Get();
-					rotation += (float)time.TotalGameTime.TotalSeconds * m_direction; 
+					rotation += (float)time.ElapsedGameTime.TotalSeconds * m_direction; 
 					m_rot_y.OverrideDest(rotation);
 					m_rot_y.OverrideCurr(rotation);
 				} break;
 				case 2:
 				{
 					float rotation = m_rot_z.Get();
-					rotation += (float)time.TotalGameTime.TotalSeconds * m_direction; 
+					rotation += (float)time.ElapsedGameTime.TotalSeconds * m_direction; 
 					m_rot_z.OverrideDest(rotation);
 					m_rot_z.OverrideCurr(rotation);
 				} break;
@@ -332,8 +332,8 @@ namespace EvmeRo
 						}break;
 					}
 
-					m_effect.Parameters["matWorldView"].SetValue(m_translator*m_rotator*wv);
-					m_effect.Parameters["matView"].SetValue(m_translator*m_rotator*view);
+					m_effect.Parameters["matWorldView"].SetValue(m_rotator*m_translator*wv);
+					m_effect.Parameters["matView"].SetValue(m_rotator*m_translator*view);
 					m_effect.Parameters["Transform"].SetValue(m_rotator*m_translator*wvp);
 					if(m_special == ESpecialType.IMMOBILE)
 					{

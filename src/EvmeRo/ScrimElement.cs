@@ -107,52 +107,53 @@ namespace EvmeRo
 			float right_start = 1.0f;
 
 			float joint_percent = 16.0f / m_size.Get ().X;
+			float joint_percent_y = 16.0f / m_size.Get ().Y;
 
 			//top verts
 			top_left_verts[0].Position = new Vector3(center_pos.X + (left_start + joint_percent), center_pos.Y - left_start, m_depth.Get());
 			top_left_verts[1].Position = new Vector3(center_pos.X + (left_start + left_start), center_pos.Y - left_start, m_depth.Get());
-			top_left_verts[2].Position = new Vector3(center_pos.X + (left_start + joint_percent), center_pos.Y - joint_percent, m_depth.Get());
-			top_left_verts[3].Position = new Vector3(center_pos.X + (left_start + left_start), center_pos.Y - joint_percent, m_depth.Get());
+			top_left_verts[2].Position = new Vector3(center_pos.X + (left_start + joint_percent), center_pos.Y - joint_percent_y, m_depth.Get());
+			top_left_verts[3].Position = new Vector3(center_pos.X + (left_start + left_start), center_pos.Y - joint_percent_y, m_depth.Get());
 
 			top_mid_verts[0].Position = new Vector3(center_pos.X + (right_start - joint_percent), center_pos.Y - left_start, m_depth.Get());
 			top_mid_verts[1].Position = new Vector3(center_pos.X + (left_start + joint_percent), center_pos.Y - left_start, m_depth.Get());
-			top_mid_verts[2].Position = new Vector3(center_pos.X + (right_start - joint_percent), center_pos.Y - joint_percent, m_depth.Get());
-			top_mid_verts[3].Position = new Vector3(center_pos.X + (left_start + joint_percent), center_pos.Y - joint_percent, m_depth.Get());
+			top_mid_verts[2].Position = new Vector3(center_pos.X + (right_start - joint_percent), center_pos.Y - joint_percent_y, m_depth.Get());
+			top_mid_verts[3].Position = new Vector3(center_pos.X + (left_start + joint_percent), center_pos.Y - joint_percent_y, m_depth.Get());
 
 			top_right_verts[0].Position = new Vector3(center_pos.X + (right_start - left_start), center_pos.Y - left_start, m_depth.Get());
 			top_right_verts[1].Position = new Vector3(center_pos.X + (right_start - joint_percent), center_pos.Y - left_start, m_depth.Get());
-			top_right_verts[2].Position = new Vector3(center_pos.X + (right_start - left_start), center_pos.Y - joint_percent, m_depth.Get());
-			top_right_verts[3].Position = new Vector3(center_pos.X + (right_start - joint_percent), center_pos.Y - joint_percent, m_depth.Get());
+			top_right_verts[2].Position = new Vector3(center_pos.X + (right_start - left_start), center_pos.Y - joint_percent_y, m_depth.Get());
+			top_right_verts[3].Position = new Vector3(center_pos.X + (right_start - joint_percent), center_pos.Y - joint_percent_y, m_depth.Get());
 
 			//middle verts
-			left_verts[0].Position = new Vector3(center_pos.X + (left_start + joint_percent), center_pos.Y - (left_start + joint_percent), m_depth.Get());
-			left_verts[1].Position = new Vector3(center_pos.X + (left_start + left_start), center_pos.Y - (left_start + joint_percent), m_depth.Get());
-			left_verts[2].Position = new Vector3(center_pos.X + (left_start + joint_percent), center_pos.Y - (right_start - left_start), m_depth.Get());
-			left_verts[3].Position = new Vector3(center_pos.X + (left_start + left_start), center_pos.Y - (right_start - left_start), m_depth.Get());
+			left_verts[0].Position = new Vector3(center_pos.X + (left_start + joint_percent), center_pos.Y - (left_start + joint_percent_y), m_depth.Get());
+			left_verts[1].Position = new Vector3(center_pos.X + (left_start + left_start), center_pos.Y - (left_start + joint_percent_y), m_depth.Get());
+			left_verts[2].Position = new Vector3(center_pos.X + (left_start + joint_percent), center_pos.Y - (right_start - joint_percent_y), m_depth.Get());
+			left_verts[3].Position = new Vector3(center_pos.X + (left_start + left_start), center_pos.Y - (right_start - joint_percent_y), m_depth.Get());
 
-			center_verts[0].Position = new Vector3(center_pos.X + (right_start - joint_percent), center_pos.Y - (left_start + joint_percent), m_depth.Get());
-			center_verts[1].Position = new Vector3(center_pos.X + (left_start + joint_percent), center_pos.Y - (left_start + joint_percent), m_depth.Get());
-			center_verts[2].Position = new Vector3(center_pos.X + (right_start - joint_percent), center_pos.Y - (right_start - left_start), m_depth.Get());
-			center_verts[3].Position = new Vector3(center_pos.X + (left_start + joint_percent), center_pos.Y - (right_start - left_start), m_depth.Get());
+			center_verts[0].Position = new Vector3(center_pos.X + (right_start - joint_percent), center_pos.Y - (left_start + joint_percent_y), m_depth.Get());
+			center_verts[1].Position = new Vector3(center_pos.X + (left_start + joint_percent), center_pos.Y - (left_start + joint_percent_y), m_depth.Get());
+			center_verts[2].Position = new Vector3(center_pos.X + (right_start - joint_percent), center_pos.Y - (right_start - joint_percent_y), m_depth.Get());
+			center_verts[3].Position = new Vector3(center_pos.X + (left_start + joint_percent), center_pos.Y - (right_start - joint_percent_y), m_depth.Get());
 
-			right_verts[0].Position = new Vector3(center_pos.X + (right_start - left_start), center_pos.Y - (left_start + joint_percent), m_depth.Get());
-			right_verts[1].Position = new Vector3(center_pos.X + (right_start - joint_percent), center_pos.Y - (left_start + joint_percent), m_depth.Get());
-			right_verts[2].Position = new Vector3(center_pos.X + (right_start - left_start), center_pos.Y - (right_start - joint_percent), m_depth.Get());
-			right_verts[3].Position = new Vector3(center_pos.X + (right_start - joint_percent), center_pos.Y - (right_start - joint_percent), m_depth.Get());
+			right_verts[0].Position = new Vector3(center_pos.X + (right_start - left_start), center_pos.Y - (left_start + joint_percent_y), m_depth.Get());
+			right_verts[1].Position = new Vector3(center_pos.X + (right_start - joint_percent), center_pos.Y - (left_start + joint_percent_y), m_depth.Get());
+			right_verts[2].Position = new Vector3(center_pos.X + (right_start - left_start), center_pos.Y - (right_start - joint_percent_y), m_depth.Get());
+			right_verts[3].Position = new Vector3(center_pos.X + (right_start - joint_percent), center_pos.Y - (right_start - joint_percent_y), m_depth.Get());
 
 			//bottom verts
-			bot_left_verts[0].Position = new Vector3(center_pos.X + (left_start + joint_percent), center_pos.Y - (right_start - joint_percent), m_depth.Get());
-			bot_left_verts[1].Position = new Vector3(center_pos.X + (left_start + left_start), center_pos.Y - (right_start - joint_percent), m_depth.Get());
+			bot_left_verts[0].Position = new Vector3(center_pos.X + (left_start + joint_percent), center_pos.Y - (right_start - joint_percent_y), m_depth.Get());
+			bot_left_verts[1].Position = new Vector3(center_pos.X + (left_start + left_start), center_pos.Y - (right_start - joint_percent_y), m_depth.Get());
 			bot_left_verts[2].Position = new Vector3(center_pos.X + (left_start + joint_percent), center_pos.Y - (right_start - left_start), m_depth.Get());
 			bot_left_verts[3].Position = new Vector3(center_pos.X + (left_start + left_start), center_pos.Y - (right_start - left_start), m_depth.Get());
 
-			bot_mid_verts[0].Position = new Vector3(center_pos.X + (right_start - joint_percent), center_pos.Y - (right_start - joint_percent), m_depth.Get());
-			bot_mid_verts[1].Position = new Vector3(center_pos.X + (left_start + joint_percent), center_pos.Y - (right_start - joint_percent), m_depth.Get());
+			bot_mid_verts[0].Position = new Vector3(center_pos.X + (right_start - joint_percent), center_pos.Y - (right_start - joint_percent_y), m_depth.Get());
+			bot_mid_verts[1].Position = new Vector3(center_pos.X + (left_start + joint_percent), center_pos.Y - (right_start - joint_percent_y), m_depth.Get());
 			bot_mid_verts[2].Position = new Vector3(center_pos.X + (right_start - joint_percent), center_pos.Y - (right_start - left_start), m_depth.Get());
 			bot_mid_verts[3].Position = new Vector3(center_pos.X + (left_start + joint_percent), center_pos.Y - (right_start - left_start), m_depth.Get());
 
-			bot_right_verts[0].Position = new Vector3(center_pos.X + (right_start - left_start), center_pos.Y - (right_start - joint_percent), m_depth.Get());
-			bot_right_verts[1].Position = new Vector3(center_pos.X + (right_start - joint_percent), center_pos.Y - (right_start - joint_percent), m_depth.Get());
+			bot_right_verts[0].Position = new Vector3(center_pos.X + (right_start - left_start), center_pos.Y - (right_start - joint_percent_y), m_depth.Get());
+			bot_right_verts[1].Position = new Vector3(center_pos.X + (right_start - joint_percent), center_pos.Y - (right_start - joint_percent_y), m_depth.Get());
 			bot_right_verts[2].Position = new Vector3(center_pos.X + (right_start - left_start), center_pos.Y - (right_start - left_start), m_depth.Get());
 			bot_right_verts[3].Position = new Vector3(center_pos.X + (right_start - joint_percent), center_pos.Y - (right_start - left_start), m_depth.Get());
 

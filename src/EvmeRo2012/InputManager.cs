@@ -561,6 +561,7 @@ namespace EvmeRo
 					if(m_obtaining_active_controller == true)
 					{
 						m_active_controllers.Add(index);
+						m_num_active_controllers++;
 						m_obtaining_active_controller = false;
 					}
 					

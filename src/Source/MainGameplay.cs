@@ -766,8 +766,11 @@ if (!m_demo_mode) {
 			case LevelData.EWellEffect.UNDERWATER:
 			case LevelData.EWellEffect.RADIOACTIVE:
 
-				m_se_mgr.GetSpriteElement("wellwobble").SetFXParam(new SpriteElement.SSpriteFXParam("CosWidth", SpriteElement.ESpriteFXParamType.FLOAT, m_cos_width.Get()));
-				m_se_mgr.GetSpriteElement("wellwobble").SetFXParam(new SpriteElement.SSpriteFXParam("CosWavelength", SpriteElement.ESpriteFXParamType.FLOAT, m_cos_wavelength.Get()));
+				if (m_se_mgr.GetSpriteElement("wellwobble") != null)
+				{
+					m_se_mgr.GetSpriteElement("wellwobble").SetFXParam(new SpriteElement.SSpriteFXParam("CosWidth", SpriteElement.ESpriteFXParamType.FLOAT, m_cos_width.Get()));
+					m_se_mgr.GetSpriteElement("wellwobble").SetFXParam(new SpriteElement.SSpriteFXParam("CosWavelength", SpriteElement.ESpriteFXParamType.FLOAT, m_cos_wavelength.Get()));
+				}
 
 				SpriteElement base_sprite1 = m_se_mgr.GetSpriteElement("wellwobble");
 				if (base_sprite1 != null)
@@ -1140,8 +1143,10 @@ if (!m_demo_mode) {
 					{
 						m_disposing = true;
 						m_block_input = true;
-						m_piece.Dispose();
-						m_next_piece.Dispose();
+						if (m_piece != null)
+							m_piece.Dispose();
+						if (m_next_piece != null)
+							m_next_piece.Dispose();
 						MediaPlayer.Stop();
 						m_audio.PlaySoundEffect("Win", 1.0f, 0.0f);
 					}

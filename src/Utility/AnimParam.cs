@@ -45,6 +45,8 @@ namespace EvmeRo
                 m_done_cb(m_parent);
                 return;
             }
+            m_done_cb(m_parent);
+            m_text_done_cb(m_parent);
         }
         protected void DefaultAnimCallback(string id)
         {

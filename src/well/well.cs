@@ -772,7 +772,7 @@ namespace EvmeRo
                     int alpha = m_mini_colors[ y * (int)m_width * (int)m_height + z * (int)m_width + x ].A;
                     
                     if(alpha == 255) {
-                       m_mini_colors[ y  * (int)m_width * (int)m_height + z * (int)m_width + x ] = new Color(255,255,255,64);
+                       m_mini_colors[ y  * (int)m_width * (int)m_height + z * (int)m_width + x ].A = 64;
                     }
                     else {
                        bool first_block = true;
@@ -1168,7 +1168,9 @@ namespace EvmeRo
 
                         if(m_fixed[index] && !all_fixed) break;
 
-                        m_blocks[index] = m_blocks[above];
+                        // an immobile block above does not fall: the cell below it keeps only its darkened colour
+                        m_blocks[index] = m_blocks[above] && (all_fixed || !m_fixed[above]);
+                        m_fixed[index] = m_fixed[above] && all_fixed;
                         m_colors[index] = m_colors[above];
                         m_mini_colors[index] = m_mini_colors[above];
 

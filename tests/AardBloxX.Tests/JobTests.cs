@@ -1,5 +1,6 @@
 // One test a job of the game, played through its keys.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using EvmeRo;
@@ -51,6 +52,7 @@ namespace AardBloxX.Tests
         {
             Harness h = new Harness(m_fixture);
             h.ToTitle();
+            Assert.Equal(1, h.Input.GetNumActiveControllers());
             Assert.Equal("title1", Focus(h));
             h.Press(Keys.Down);
             Assert.Equal("title3", Focus(h));
@@ -96,6 +98,8 @@ namespace AardBloxX.Tests
             LevelData level = Harness.Get<LevelData>(game, "m_level_data");
             Assert.Equal(new[] { 4, 4, 16 }, new[] { level.GetWellWidth(), level.GetWellHeight(), level.GetWellDepth() });
             Assert.Equal("Easy", h.Text("settext"));
+            foreach (List<Piece.EPieceType> set in Harness.Get<List<List<Piece.EPieceType>>>(level, "m_level_sets"))
+                Assert.DoesNotContain(Piece.EPieceType.PIECE_COUNT, set);
         }
 
         [Fact]
@@ -224,11 +228,14 @@ namespace AardBloxX.Tests
         [Fact]
         public void AdvancedOptionsStartGamesInEveryThemeAndHud()
         {
+            // a saved record whose theme is 2 (BLUR, which the options screen skips)
+            Directory.CreateDirectory(Path.GetDirectoryName(SavePath));
+            File.WriteAllBytes(SavePath, new byte[] { 0, 0, 0, 0, 0, 0, 4, 4, 16, 0, 2, 0, 20, 1, 0, 0, 0, 0 });
             Harness h = new Harness(m_fixture, true);
             try
             {
                 h.ToTitle();
-                foreach (int[] pick in new[] { new[] { 1, 1 }, new[] { 3, 2 }, new[] { 5, 0 }, new[] { 0, 2 } })
+                foreach (int[] pick in new[] { new[] { 2, 0 }, new[] { 1, 1 }, new[] { 3, 2 }, new[] { 5, 0 }, new[] { 0, 2 } })
                 {
                     h.Press(Keys.Down);
                     h.Press(Keys.A);

@@ -59,6 +59,8 @@ namespace AardBloxX.Tests
                 for (int z = 0; z < well.Height; z++)
                     well.SetBlock(x, bottom, z, false, Color.Red);
             well.SetBlock(1, bottom - 1, 2, false, Color.Blue);
+            well.SetBlock(3, bottom - 1, 0, false, Color.Blue);
+            well.SetBlock(3, bottom - 2, 0, true, Color.Blue);
             Color above = CellColor(well, 1, bottom - 1, 2);
             Assert.NotEqual(CellColor(well, 1, bottom, 2), above);
             well.CheckCompact();
@@ -69,6 +71,10 @@ namespace AardBloxX.Tests
             Assert.False(well.BlockExists(1, bottom - 1, 2));
             Assert.False(well.BlockExists(0, bottom, 0));
             Assert.Equal(above, CellColor(well, 1, bottom, 2));
+            // an immobile block stays where it is; the block below it still falls
+            Assert.True(well.BlockExists(3, bottom - 2, 0));
+            Assert.False(well.BlockExists(3, bottom - 1, 0));
+            Assert.True(well.BlockExists(3, bottom, 0));
             Assert.Equal("1", h.Text("slabtext"));
         }
 
@@ -158,7 +164,7 @@ namespace AardBloxX.Tests
             int score = level.GetStageScore();
 
             h.Press(Keys.Space);
-            Assert.Equal(score + rows * cells.Count, level.GetStageScore());
+            Assert.Equal(score + (rows - 1) * cells.Count, level.GetStageScore());
             h.RunUntil(() => piece.Done(), 2, "the piece to land");
             Assert.Equal(y + rows - 1, Harness.Get<int>(Harness.Get<object>(piece, "m_curr"), "m_y"));
         }

@@ -163,7 +163,7 @@ namespace EvmeRo
                 case "s_large":             return(Piece.EPieceType.S_LARGE);
                 case "s_huge":              return(Piece.EPieceType.S_HUGE);
                 case "o_medium":            return(Piece.EPieceType.O_MEDIUM);
-                case "o_extent":            return(Piece.EPieceType.O_EXTEND);
+                case "o_extend":            return(Piece.EPieceType.O_EXTEND);
                 case "o_extend_double":     return(Piece.EPieceType.O_EXTEND_DOUBLE);
                 case "plus_medium":         return(Piece.EPieceType.PLUS_MEDIUM);
                 case "u_medium":            return(Piece.EPieceType.U_MEDIUM);
@@ -181,6 +181,7 @@ namespace EvmeRo
         {
             m_demo_mode = demo;
             m_block_input = demo;
+            m_started_paused = started_paused;
             m_special = special;
             m_options = options;
             m_level_data = level_data;
@@ -1097,8 +1098,8 @@ namespace EvmeRo
                     Matrix baked_rot = baked;
 
 
-                    effect.Parameters["matWorldView"].SetValue(local_pivot_trans * baked_rot * wv);
-                    effect.Parameters["matView"].SetValue(local_pivot_trans * baked_rot * view);
+                    effect.Parameters["matWorldView"].SetValue(baked_rot * local_pivot_trans * wv);
+                    effect.Parameters["matView"].SetValue(baked_rot * local_pivot_trans * view);
                     effect.Parameters["Transform"].SetValue(baked_rot * local_pivot_trans * wvp);
 
 
@@ -1390,7 +1391,7 @@ namespace EvmeRo
                             next_after_y++;
                         }
 
-                        m_score_cb((next_after_y - y1) * m_cubes.Count, false);
+                        m_score_cb((next_after_y - y1 - 1) * m_cubes.Count, false);
 
                         m_drop = new Vector3AnimParam(new Vector3(0),
                             new Vector3(0),
