@@ -766,15 +766,11 @@ if (!m_demo_mode) {
 			case LevelData.EWellEffect.UNDERWATER:
 			case LevelData.EWellEffect.RADIOACTIVE:
 
-				if (m_se_mgr.GetSpriteElement("wellwobble") != null)
-				{
-					m_se_mgr.GetSpriteElement("wellwobble").SetFXParam(new SpriteElement.SSpriteFXParam("CosWidth", SpriteElement.ESpriteFXParamType.FLOAT, m_cos_width.Get()));
-					m_se_mgr.GetSpriteElement("wellwobble").SetFXParam(new SpriteElement.SSpriteFXParam("CosWavelength", SpriteElement.ESpriteFXParamType.FLOAT, m_cos_wavelength.Get()));
-				}
-
 				SpriteElement base_sprite1 = m_se_mgr.GetSpriteElement("wellwobble");
 				if (base_sprite1 != null)
 				{
+					base_sprite1.SetFXParam(new SpriteElement.SSpriteFXParam("CosWidth", SpriteElement.ESpriteFXParamType.FLOAT, m_cos_width.Get()));
+					base_sprite1.SetFXParam(new SpriteElement.SSpriteFXParam("CosWavelength", SpriteElement.ESpriteFXParamType.FLOAT, m_cos_wavelength.Get()));
 					if (m_level_data.GetEffectType() != LevelData.EWellEffect.BLUR)
 					{
 						base_sprite1.SetTarget(m_sprite_well_target);
