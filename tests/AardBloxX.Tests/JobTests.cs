@@ -160,7 +160,9 @@ namespace AardBloxX.Tests
             {
                 Assert.True(drops < 400, "the well never filled");
                 h.Press(Keys.Space);
-                h.Run(0.4f);
+                // stop as soon as the game is over: the Fail sound is short, and it plays in real time
+                for (float t = 0; t < 0.4f && !game.Disposing(); t += Harness.Frame)
+                    h.Step(Harness.Frame, false);
             }
             AudioManager audio = Harness.Get<AudioManager>(game, "m_audio");
             Assert.True(audio.IsPlaying("Fail"));

@@ -163,10 +163,18 @@ namespace AardBloxX.Tests
             LevelData level = Harness.Get<LevelData>(game, "m_level_data");
             int score = level.GetStageScore();
 
+            Vector3AnimParam position = Harness.Get<Vector3AnimParam>(piece, "m_position");
+            float lowest_drawn = position.Get().Y;
             h.Press(Keys.Space);
             Assert.Equal(score + (rows - 1) * cells.Count, level.GetStageScore());
-            h.RunUntil(() => piece.Done(), 2, "the piece to land");
+            h.RunUntil(() =>
+            {
+                lowest_drawn = System.Math.Max(lowest_drawn, position.Get().Y + Harness.Get<Vector3AnimParam>(piece, "m_drop").Get().Y);
+                return piece.Done();
+            }, 2, "the piece to land");
             Assert.Equal(y + rows - 1, Harness.Get<int>(Harness.Get<object>(piece, "m_curr"), "m_y"));
+            // the drop animation stops where the piece lands, and does not pass it
+            Assert.True(lowest_drawn <= position.Get().Y + 0.001f, lowest_drawn + " > " + position.Get().Y);
         }
     }
 }

@@ -1395,10 +1395,15 @@ namespace EvmeRo
 
                         m_drop = new Vector3AnimParam(new Vector3(0),
                             new Vector3(0),
-                            new Vector3(0, ((next_after_y - y1) * Well.VSCALE * 2), 0), 0.25f);
+                            new Vector3(0, ((next_after_y - y1 - 1) * Well.VSCALE * 2), 0), 0.25f);
                         m_drop.SetDoneCallback(Dropped);
 
                         m_dropped = true;
+
+                        if (!m_drop.GetActive())
+                        {
+                            Dropped("null");
+                        }
 
                         return(true);
                         
