@@ -156,11 +156,15 @@ namespace AardBloxX.Tests
             File.WriteAllBytes(SavePath, new byte[] { 0, 0, 0, 0, 0, 0, 4, 4, 16, 0, 0, 0, 20, 1, 0, 0, 0, 0 });
             Harness h = new Harness(m_fixture);
             MainGameplay game = h.QuickGame();
+            List<Keys> keys = Harness.Get<List<Keys>>(h, "m_keys");
             for (int drops = 0; !game.Disposing(); drops++)
             {
                 Assert.True(drops < 400, "the well never filled");
-                h.Press(Keys.Space);
-                // stop as soon as the game is over: the Fail sound is short, and it plays in real time
+                // Space pressed and released, undrawn, stopping as soon as the game is over:
+                // the Fail sound is short, and it plays in real time
+                keys.Add(Keys.Space);
+                h.Step(Harness.Frame, false);
+                keys.Clear();
                 for (float t = 0; t < 0.4f && !game.Disposing(); t += Harness.Frame)
                     h.Step(Harness.Frame, false);
             }
