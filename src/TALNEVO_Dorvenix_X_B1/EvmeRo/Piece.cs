@@ -1391,11 +1391,13 @@ namespace EvmeRo
                             next_after_y++;
                         }
 
-                        m_score_cb((next_after_y - y1 - 1) * m_cubes.Count, false);
+                        next_after_y--;
+
+                        m_score_cb((next_after_y - y1) * m_cubes.Count, false);
 
                         m_drop = new Vector3AnimParam(new Vector3(0),
                             new Vector3(0),
-                            new Vector3(0, ((next_after_y - y1 - 1) * Well.VSCALE * 2), 0), 0.25f);
+                            new Vector3(0, ((next_after_y - y1) * Well.VSCALE * 2), 0), 0.25f);
                         m_drop.SetDoneCallback(Dropped);
 
                         m_dropped = true;
