@@ -86,31 +86,31 @@ namespace EvmeRo
 		public InputManager()
 		{
 			m_num_active_controllers = 0;
-			m_active_controllers = new List<int>(4);
+			m_active_controllers = new List<int>(MAX_CONTROLLERS);
 			m_obtaining_active_controller = true;
 			
 			m_listeners = new HandleInput[MAX_LISTENERS];
 			
-			m_old_state = new int[4];
-			m_cur_state = new int[4];
+			m_old_state = new int[MAX_CONTROLLERS];
+			m_cur_state = new int[MAX_CONTROLLERS];
 			
-			m_button_up = new int[4];
-			m_button_down = new int[4];
+			m_button_up = new int[MAX_CONTROLLERS];
+			m_button_down = new int[MAX_CONTROLLERS];
 		
-			m_old_ls = new Vector2[4];
-			m_cur_ls = new Vector2[4];
+			m_old_ls = new Vector2[MAX_CONTROLLERS];
+			m_cur_ls = new Vector2[MAX_CONTROLLERS];
 		
-			m_old_rs = new Vector2[4];
-			m_cur_rs = new Vector2[4];
+			m_old_rs = new Vector2[MAX_CONTROLLERS];
+			m_cur_rs = new Vector2[MAX_CONTROLLERS];
 			
-			m_old_lt = new float[4];
-			m_cur_lt = new float[4];
+			m_old_lt = new float[MAX_CONTROLLERS];
+			m_cur_lt = new float[MAX_CONTROLLERS];
 		
-			m_old_rt = new float[4];
-			m_cur_rt = new float[4];
+			m_old_rt = new float[MAX_CONTROLLERS];
+			m_cur_rt = new float[MAX_CONTROLLERS];
 			
-			m_left_stick_delay = new float[4];
-			m_right_stick_delay = new float[4];
+			m_left_stick_delay = new float[MAX_CONTROLLERS];
+			m_right_stick_delay = new float[MAX_CONTROLLERS];
 			
 			m_left_stick_delay[0] = m_left_stick_delay[1] = m_left_stick_delay[2] = m_left_stick_delay[3] = 0.0f;
 			m_right_stick_delay[0] = m_right_stick_delay[1] = m_right_stick_delay[2] = m_right_stick_delay[3] = 0.0f;

@@ -256,7 +256,7 @@ namespace EvmeRo
                            SpriteEffects.None, 0.0095f, true);
                             m_helping = true;
                             m_help_state = EHelpState.FADE_IN;
-                            m_help_time = (float)0.0f;
+                            m_help_time = 0.0f;
                             m_title.Dispose();
 
                             m_title_gfx.Dispose();
@@ -660,7 +660,7 @@ namespace EvmeRo
 
                                 m_helping = true;
                                 m_help_state = EHelpState.FADE_IN;
-                                m_help_time = (float)0.0f;
+                                m_help_time = 0.0f;
 
                                 m_title.Dispose();
                             }
@@ -688,7 +688,7 @@ namespace EvmeRo
 
                                 m_helping = true;
                                 m_help_state = EHelpState.FADE_IN;
-                                m_help_time = (float)0.0f;
+                                m_help_time = 0.0f;
 
                                 m_title.Dispose();
                         }
@@ -721,15 +721,15 @@ namespace EvmeRo
 
                                 if ((m_no_save == false) && (m_card_valid == ECardSelectValid.CARD_VALID))
                                 {
-                                    m_advanced_options_data.SetBlockTexture((int)m_save_bytes[4]);
-                                    m_advanced_options_data.SetBlockTint((int)m_save_bytes[5]);
+                                    m_advanced_options_data.SetBlockTexture(m_save_bytes[4]);
+                                    m_advanced_options_data.SetBlockTint(m_save_bytes[5]);
                                     m_advanced_options_data.SetInfWidth(m_save_bytes[6]);
                                     m_advanced_options_data.SetInfHeight(m_save_bytes[7]);
                                     m_advanced_options_data.SetInfDepth(m_save_bytes[8]);
                                     m_advanced_options_data.SetInfSet(m_save_bytes[9]);
                                     m_advanced_options_data.SetInfTheme(m_save_bytes[10]);
                                     m_advanced_options_data.SetInfHud(m_save_bytes[11]);
-                                    m_advanced_options_data.SetInfDropRate(((float)m_save_bytes[12]) * 0.1f);
+                                    m_advanced_options_data.SetInfDropRate(m_save_bytes[12] * 0.1f);
                                     m_advanced_options_data.SetInfWeighted(m_save_bytes[13] == 0 ? false : true);
                     
                                 }
@@ -759,7 +759,7 @@ namespace EvmeRo
                                 m_advanced_options_data.SetInfSet(m_save_bytes[9]);
                                 m_advanced_options_data.SetInfTheme(m_save_bytes[10]);
                                 m_advanced_options_data.SetInfHud(m_save_bytes[11]);
-                                m_advanced_options_data.SetInfDropRate(((float)m_save_bytes[12]) * 0.1f);
+                                m_advanced_options_data.SetInfDropRate(m_save_bytes[12] * 0.1f);
                                 m_advanced_options_data.SetInfWeighted(m_save_bytes[13] == 0 ? false : true);
                     
                             }
@@ -850,7 +850,7 @@ namespace EvmeRo
                     if (m_help_time >= (1.0f / 1000.0f))
                     {
                         m_help_state = EHelpState.WAITING;
-                        m_help_time = (float)0.0f;
+                        m_help_time = 0.0f;
                     }
                                                                                 
                 break;
@@ -889,7 +889,7 @@ namespace EvmeRo
                                                       true, false, true);
                         m_gameplay.SetHiScore(m_quick_score);
                         m_quick_game = true;
-                        m_help_time = (float)0.0f;
+                        m_help_time = 0.0f;
                     }
                 break;
             }
@@ -926,7 +926,7 @@ namespace EvmeRo
 
                             m_helping = true;
                             m_help_state = EHelpState.FADE_IN;
-                            m_help_time = (float)0.0f;
+                            m_help_time = 0.0f;
 
                             m_title.Dispose();
                         }
@@ -940,7 +940,7 @@ namespace EvmeRo
                                 m_advanced_options_data.SetInfSet(m_save_bytes[9]);
                                 m_advanced_options_data.SetInfTheme(m_save_bytes[10]);
                                 m_advanced_options_data.SetInfHud(m_save_bytes[11]);
-                                m_advanced_options_data.SetInfDropRate(((float)m_save_bytes[12]) * 0.1f);
+                                m_advanced_options_data.SetInfDropRate(m_save_bytes[12] * 0.1f);
                                 m_advanced_options_data.SetInfWeighted(m_save_bytes[13] == 0 ? false : true);
 
                             m_options = new OptionsScreen(ref m_screen_element_mgr, ref m_content, ref m_input,
@@ -1040,15 +1040,15 @@ namespace EvmeRo
                                               | (m_save_bytes[1] << 16)
                                               | (m_save_bytes[2] << 8)
                                               | (m_save_bytes[3]);
-                                    m_advanced_options_data.SetBlockTexture((int)m_save_bytes[4]);
-                                    m_advanced_options_data.SetBlockTint((int)m_save_bytes[5]);
+                                    m_advanced_options_data.SetBlockTexture(m_save_bytes[4]);
+                                    m_advanced_options_data.SetBlockTint(m_save_bytes[5]);
                                     m_advanced_options_data.SetInfWidth(m_save_bytes[6]);
                                     m_advanced_options_data.SetInfHeight(m_save_bytes[7]);
                                     m_advanced_options_data.SetInfDepth(m_save_bytes[8]);
                                     m_advanced_options_data.SetInfSet(m_save_bytes[9]);
                                     m_advanced_options_data.SetInfTheme(m_save_bytes[10]);
                                     m_advanced_options_data.SetInfHud(m_save_bytes[11]);
-                                    m_advanced_options_data.SetInfDropRate(((float)m_save_bytes[12]) * 0.1f);
+                                    m_advanced_options_data.SetInfDropRate(m_save_bytes[12] * 0.1f);
                                     m_advanced_options_data.SetInfWeighted(m_save_bytes[13] == 0 ? false : true);
 
                                     m_quick_score = (m_save_bytes[14] << 24)

@@ -154,7 +154,7 @@ namespace EvmeRo
 
 
             se.CreateSpriteElement("titlebg", "brushed2",
-                new Vector2(1280.0f / 2.0f, 720.0f / 2.0f), new Vector2(1280.0f / (float)1024.0f, 720.0f / (float)512.0f), new Vector2(0.5f, 0.5f), 0.0f,
+                new Vector2(1280.0f / 2.0f, 720.0f / 2.0f), new Vector2(1280.0f / 1024.0f, 720.0f / 512.0f), new Vector2(0.5f, 0.5f), 0.0f,
                 new Color(255, 255, 255, 255),
                 new Rectangle(0, 0, 1280, 720), SpriteEffects.None, 0.999f);
 

@@ -1279,7 +1279,7 @@ namespace EvmeRo
                              break;
                      case 1: m_slice++;
                              if(m_slice >= m_height) {
-                                m_slice = (int)m_slice_min;
+                                m_slice = m_slice_min;
                                 m_slice_axis++;
                              }
                              break;
