@@ -77,7 +77,7 @@ namespace AardBloxX.Tests
             throw new MissingFieldException(owner.GetType().Name, field);
         }
 
-        public T World_<T>(string field)
+        public T WorldField<T>(string field)
         {
             return Get<T>(World, field);
         }
@@ -144,7 +144,7 @@ namespace AardBloxX.Tests
         {
             RunUntil(() => Text("press_start") != null, 15, "Press Start");
             Press(Keys.P);
-            RunUntil(() => World_<TitleScreen>("m_title") != null, 5, "the title");
+            RunUntil(() => WorldField<TitleScreen>("m_title") != null, 5, "the title");
             Run(1);
         }
 
@@ -156,7 +156,7 @@ namespace AardBloxX.Tests
             RunUntil(() => Text("pause_text") == "Press the A button to continue.", 10, "the help screen");
             Press(Keys.A);
             Run(0.5f, true);
-            return World_<MainGameplay>("m_gameplay");
+            return WorldField<MainGameplay>("m_gameplay");
         }
 
         // drops special pieces (weights and immobile blocks) until an ordinary one falls

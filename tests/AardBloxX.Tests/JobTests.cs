@@ -28,7 +28,7 @@ namespace AardBloxX.Tests
 
         private static string Focus(Harness h)
         {
-            return Harness.Get<string>(Harness.Get<UIMenu>(h.World_<TitleScreen>("m_title"), "m_title_menu"), "m_focus_id");
+            return Harness.Get<string>(Harness.Get<UIMenu>(h.WorldField<TitleScreen>("m_title"), "m_title_menu"), "m_focus_id");
         }
 
         private static string State(MainGameplay game)
@@ -80,12 +80,12 @@ namespace AardBloxX.Tests
             Harness h = new Harness(m_fixture);
             h.ToTitle();
             h.Run(60);
-            MainGameplay demo = h.World_<MainGameplay>("m_gameplay");
+            MainGameplay demo = h.WorldField<MainGameplay>("m_gameplay");
             Assert.True(demo != null && demo.GetDemoMode());
             h.Run(5, true);
             h.Press(Keys.P);
-            h.RunUntil(() => h.World_<MainGameplay>("m_gameplay") == null, 5, "the demo to end");
-            Assert.NotNull(h.World_<TitleScreen>("m_title"));
+            h.RunUntil(() => h.WorldField<MainGameplay>("m_gameplay") == null, 5, "the demo to end");
+            Assert.NotNull(h.WorldField<TitleScreen>("m_title"));
         }
 
         [Fact]
@@ -145,8 +145,8 @@ namespace AardBloxX.Tests
             h.Run(1);
             h.Hold(Keys.W, Keys.S);
             h.Release();
-            h.RunUntil(() => h.World_<TitleScreen>("m_title") != null, 5, "the title");
-            Assert.Null(h.World_<MainGameplay>("m_gameplay"));
+            h.RunUntil(() => h.WorldField<TitleScreen>("m_title") != null, 5, "the title");
+            Assert.Null(h.WorldField<MainGameplay>("m_gameplay"));
         }
 
         [Fact]
@@ -182,7 +182,7 @@ namespace AardBloxX.Tests
             int score = game.GetHiScore();
             Assert.True(score > 0);
             h.Press(Keys.A);
-            h.RunUntil(() => h.World_<TitleScreen>("m_title") != null, 5, "the title");
+            h.RunUntil(() => h.WorldField<TitleScreen>("m_title") != null, 5, "the title");
             h.Run(1);
             byte[] save = File.ReadAllBytes(SavePath);
             Assert.Equal(18, save.Length);
@@ -198,8 +198,8 @@ namespace AardBloxX.Tests
             Harness h = new Harness(m_fixture);
             MainGameplay game = h.QuickGame();
             Assert.Equal(12345, game.GetHiScore());
-            OptionsData advanced = h.World_<OptionsData>("m_advanced_options_data");
-            Assert.Equal(100000, h.World_<int>("m_advanced_score"));
+            OptionsData advanced = h.WorldField<OptionsData>("m_advanced_options_data");
+            Assert.Equal(100000, h.WorldField<int>("m_advanced_score"));
             Assert.Equal(new[] { 5, 2, 5, 6, 12, 3, 5, 2 }, new[] { advanced.GetBlockTextureIndex(), advanced.GetBlockTintIndex(),
                 advanced.GetInfWidth(), advanced.GetInfHeight(), advanced.GetInfDepth(), advanced.GetInfSet(), advanced.GetInfTheme(), advanced.GetInfHud() });
             Assert.Equal(1.5f, advanced.GetInfDropRate(), 3);
@@ -212,10 +212,10 @@ namespace AardBloxX.Tests
             Harness h = new Harness(m_fixture);
             h.ToTitle();
             Assert.NotNull(h.Screen.GetSpriteElement("purchase"));
-            TitleScreen before = h.World_<TitleScreen>("m_title");
+            TitleScreen before = h.WorldField<TitleScreen>("m_title");
             h.Press(Keys.W);
             h.Run(1);
-            TitleScreen after = h.World_<TitleScreen>("m_title");
+            TitleScreen after = h.WorldField<TitleScreen>("m_title");
             Assert.NotSame(before, after);
             Assert.False(after.Suspended());
             Assert.True(Guide.IsTrialMode);
@@ -245,8 +245,8 @@ namespace AardBloxX.Tests
                 {
                     h.Press(Keys.Down);
                     h.Press(Keys.A);
-                    h.RunUntil(() => h.World_<OptionsScreen>("m_options") != null && !h.World_<OptionsScreen>("m_options").IsInputBlocked(), 5, "the options");
-                    OptionsData options = h.World_<OptionsData>("m_advanced_options_data");
+                    h.RunUntil(() => h.WorldField<OptionsScreen>("m_options") != null && !h.WorldField<OptionsScreen>("m_options").IsInputBlocked(), 5, "the options");
+                    OptionsData options = h.WorldField<OptionsData>("m_advanced_options_data");
                     int texture = options.GetBlockTextureIndex();
                     h.Press(Keys.Right);
                     Assert.NotEqual(texture, options.GetBlockTextureIndex());
@@ -261,7 +261,7 @@ namespace AardBloxX.Tests
                         h.Press(Keys.Down);
                     h.Press(Keys.A);
                     h.Run(1, true);
-                    MainGameplay game = h.World_<MainGameplay>("m_gameplay");
+                    MainGameplay game = h.WorldField<MainGameplay>("m_gameplay");
                     LevelData level = Harness.Get<LevelData>(game, "m_level_data");
                     Assert.Equal((LevelData.EWellEffect)pick[0], level.GetEffectType());
                     Assert.Equal(pick[1], level.GetHUDIndex());
@@ -275,7 +275,7 @@ namespace AardBloxX.Tests
                     h.Press(Keys.P);
                     h.Hold(Keys.W, Keys.S);
                     h.Release();
-                    h.RunUntil(() => h.World_<TitleScreen>("m_title") != null, 5, "the title");
+                    h.RunUntil(() => h.WorldField<TitleScreen>("m_title") != null, 5, "the title");
                     h.Run(1);
                 }
             }
