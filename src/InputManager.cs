@@ -355,19 +355,19 @@ namespace EvmeRo
 				int index = Convert.ToInt32(player);
 				
 				// check if the player is already active
-				bool already_active = true;
+				bool inactive = true;
 				foreach(int con in m_active_controllers)
 				{
 					if(con == index)
 					{ 
 						// player is already active
-						already_active = false;
+						inactive = false;
 						break;
 					}
 				}
 				
 				// no controller will be used if an active controller has been set
-				if(m_num_active_controllers > 0 && already_active == true)
+				if(m_num_active_controllers > 0 && inactive == true)
 				{
 					continue;
 				}

@@ -411,9 +411,9 @@ if (!m_demo_mode) {
 			do {
 				Piece.EPieceType type = (Piece.EPieceType)(m_random.Next() % 23);
 				Piece.ESpecialType special = Piece.ESpecialType.NORMAL;
-				int special_scale = m_random.Next() % 100;
-				if (special_scale > 95 && m_options.GetInfWeighted()) {
-					if (special_scale > 98) {
+				int special_roll = m_random.Next() % 100;
+				if (special_roll > 95 && m_options.GetInfWeighted()) {
+					if (special_roll > 98) {
 						special = Piece.ESpecialType.IMMOBILE;
 					} else {
 						special = Piece.ESpecialType.WEIGHT;
@@ -436,10 +436,10 @@ if (!m_demo_mode) {
 			do {
 				Piece.EPieceType type = (Piece.EPieceType)(m_random.Next() % 23);
 				Piece.ESpecialType special = Piece.ESpecialType.NORMAL;
-				int special_scale = m_random.Next() % 100;
-				if (special_scale > 95) { 
+				int special_roll = m_random.Next() % 100;
+				if (special_roll > 95) { 
 					if (m_options.GetInfWeighted()) {
-						if (special_scale > 98) {
+						if (special_roll > 98) {
 							special = Piece.ESpecialType.IMMOBILE;
 						} else {
 							special = Piece.ESpecialType.WEIGHT;
@@ -1369,9 +1369,9 @@ if (!m_demo_mode) {
 					do {
 						Piece.EPieceType type = (Piece.EPieceType)(m_random.Next() % 23);
 						Piece.ESpecialType special = Piece.ESpecialType.NORMAL;
-						int special_scale = m_random.Next() % 100;
-						if (special_scale > 95 && m_options.GetInfWeighted()) {
-							if (special_scale > 98) {
+						int special_roll = m_random.Next() % 100;
+						if (special_roll > 95 && m_options.GetInfWeighted()) {
+							if (special_roll > 98) {
 								special = Piece.ESpecialType.IMMOBILE;
 							} else {
 								special = Piece.ESpecialType.WEIGHT;

@@ -144,14 +144,14 @@ namespace EvmeRo
             m_active_save_target = m_target_swap ? m_save_target1 : m_save_target0;
             m_sprite_save_target = m_target_swap ? m_save_target0 : m_save_target1;
 
-            m_piece_effect = m_content.Load<Effect>("titleedge");
+            m_title_edge_effect = m_content.Load<Effect>("titleedge");
 
             se.CreateSpriteElement("titleblox", m_sprite_title_target, new Vector2(0, -240),
                                new Vector2(1330, 1330) / new Vector2(1024, 1024), new Vector2(0, 0), 0.0f,
                                new Color(255, 255, 255, 255), new Rectangle(0, 0, 1280, 720),
                                SpriteEffects.None, 0.8f);
 
-            se.GetSpriteElement("titleblox").SetEffect(m_piece_effect);
+            se.GetSpriteElement("titleblox").SetEffect(m_title_edge_effect);
             se.GetSpriteElement("titleblox").AddFXParam(new SpriteElement.SSpriteFXParam("Diffuse",
                                                                            SpriteElement.ESpriteFXParamType.TEXTURE2D,
                                                                              m_sprite_title_target));
@@ -163,7 +163,7 @@ namespace EvmeRo
                    new Color(255, 255, 255, 255), new Rectangle(0, 0, 1280, 720),
                    SpriteEffects.None, 0.81f);
 
-            se.GetSpriteElement("alphablox").SetEffect(m_piece_effect);
+            se.GetSpriteElement("alphablox").SetEffect(m_title_edge_effect);
             se.GetSpriteElement("alphablox").AddFXParam(new SpriteElement.SSpriteFXParam("Diffuse",
                                                            SpriteElement.ESpriteFXParamType.TEXTURE2D,
                                                              m_sprite_alpha_target));
@@ -175,7 +175,7 @@ namespace EvmeRo
                    new Color(255, 255, 255, 255), new Rectangle(0, 0, 1280, 720),
                    SpriteEffects.None, 0.82f);
 
-            se.GetSpriteElement("battyblox").SetEffect(m_piece_effect);
+            se.GetSpriteElement("battyblox").SetEffect(m_title_edge_effect);
             se.GetSpriteElement("battyblox").AddFXParam(new SpriteElement.SSpriteFXParam("Diffuse",
                                                            SpriteElement.ESpriteFXParamType.TEXTURE2D,
                                                              m_sprite_batty_target));
@@ -272,11 +272,11 @@ namespace EvmeRo
                         case TitleScreen.EReturnCode.OPTIONS:
                             if (m_save_obtained == false)
                             {
-			                    int generated_number = 100;
-				                m_save_bytes[0] = (byte)((generated_number >> 24) & 0xFF);
-				                m_save_bytes[1] = (byte)((generated_number >> 16) & 0xFF);
-				                m_save_bytes[2] = (byte)((generated_number >> 8) & 0xFF);
-				                m_save_bytes[3] = (byte)((generated_number >> 0) & 0xFF);
+			                    int default_hi_score = 100;
+				                m_save_bytes[0] = (byte)((default_hi_score >> 24) & 0xFF);
+				                m_save_bytes[1] = (byte)((default_hi_score >> 16) & 0xFF);
+				                m_save_bytes[2] = (byte)((default_hi_score >> 8) & 0xFF);
+				                m_save_bytes[3] = (byte)((default_hi_score >> 0) & 0xFF);
 				                m_save_bytes[4] = 0;
 				                m_save_bytes[5] = 0;
 				                m_save_bytes[6] = 4;
@@ -287,10 +287,10 @@ namespace EvmeRo
 				                m_save_bytes[11] = 0;
                                 m_save_bytes[12] = 20;
                                 m_save_bytes[13] = 1;
-                                m_save_bytes[14] = (byte)((generated_number >> 24) & 0xFF);
-                                m_save_bytes[15] = (byte)((generated_number >> 16) & 0xFF);
-                                m_save_bytes[16] = (byte)((generated_number >> 8) & 0xFF);
-                                m_save_bytes[17] = (byte)((generated_number >> 0) & 0xFF);
+                                m_save_bytes[14] = (byte)((default_hi_score >> 24) & 0xFF);
+                                m_save_bytes[15] = (byte)((default_hi_score >> 16) & 0xFF);
+                                m_save_bytes[16] = (byte)((default_hi_score >> 8) & 0xFF);
+                                m_save_bytes[17] = (byte)((default_hi_score >> 0) & 0xFF);
                             }
                             m_save_obtained = true;
 
@@ -427,7 +427,7 @@ namespace EvmeRo
                            m_batty_gfx = new Tex2DBlockAnimator(ref m_content, ref m_gfx, "battyblox",
                                                    0.0001f * new Vector2(0, 0));
 
-                    m_piece_effect = m_content.Load<Effect>("titleedge");
+                    m_title_edge_effect = m_content.Load<Effect>("titleedge");
 
                     m_screen_element_mgr.CreateSpriteElement("titleblox", m_sprite_title_target,
                                       new Vector2(0, -240), new Vector2(1330, 1330) / new Vector2(1024, 1024),
@@ -435,7 +435,7 @@ namespace EvmeRo
                                       new Color(255, 255, 255, 255), new Rectangle(0, 0, 1280, 720),
                                       SpriteEffects.None, 0.8f);
 
-                    m_screen_element_mgr.GetSpriteElement("titleblox").SetEffect(m_piece_effect);
+                    m_screen_element_mgr.GetSpriteElement("titleblox").SetEffect(m_title_edge_effect);
                     m_screen_element_mgr.GetSpriteElement("titleblox").AddFXParam(
                                                           new SpriteElement.SSpriteFXParam("Diffuse",
                                                               SpriteElement.ESpriteFXParamType.TEXTURE2D,
@@ -451,7 +451,7 @@ namespace EvmeRo
                                                  new Color(255, 255, 255, 255), new Rectangle(0, 0, 1280, 720),
                                                  SpriteEffects.None, 0.81f);
 
-                    m_screen_element_mgr.GetSpriteElement("alphablox").SetEffect(m_piece_effect);
+                    m_screen_element_mgr.GetSpriteElement("alphablox").SetEffect(m_title_edge_effect);
                     m_screen_element_mgr.GetSpriteElement("alphablox").AddFXParam(
                                                           new SpriteElement.SSpriteFXParam("Diffuse",
                                                           SpriteElement.ESpriteFXParamType.TEXTURE2D,
@@ -467,7 +467,7 @@ namespace EvmeRo
                                                  new Color(255, 255, 255, 255), new Rectangle(0, 0, 1280, 720),
                                                  SpriteEffects.None, 0.82f);
 
-                    m_screen_element_mgr.GetSpriteElement("battyblox").SetEffect(m_piece_effect);
+                    m_screen_element_mgr.GetSpriteElement("battyblox").SetEffect(m_title_edge_effect);
                     m_screen_element_mgr.GetSpriteElement("battyblox").AddFXParam(
                                                           new SpriteElement.SSpriteFXParam("Diffuse",
                                                           SpriteElement.ESpriteFXParamType.TEXTURE2D,
@@ -522,7 +522,7 @@ namespace EvmeRo
                  m_batty_gfx = new Tex2DBlockAnimator(ref m_content, ref m_gfx, "battyblox",
                                                    0.0001f * new Vector2(0, 0));
 
-                    m_piece_effect = m_content.Load<Effect>("titleedge");
+                    m_title_edge_effect = m_content.Load<Effect>("titleedge");
 
                     m_screen_element_mgr.CreateSpriteElement("titleblox", m_sprite_title_target,
                                       new Vector2(0, -240), new Vector2(1330, 1330) / new Vector2(1024, 1024),
@@ -530,7 +530,7 @@ namespace EvmeRo
                                       new Color(255, 255, 255, 255), new Rectangle(0, 0, 1280, 720),
                                       SpriteEffects.None, 0.9f);
 
-                    m_screen_element_mgr.GetSpriteElement("titleblox").SetEffect(m_piece_effect);
+                    m_screen_element_mgr.GetSpriteElement("titleblox").SetEffect(m_title_edge_effect);
                     m_screen_element_mgr.GetSpriteElement("titleblox").AddFXParam(
                                                           new SpriteElement.SSpriteFXParam("Diffuse",
                                                               SpriteElement.ESpriteFXParamType.TEXTURE2D,
@@ -546,7 +546,7 @@ namespace EvmeRo
                                                  new Color(255, 255, 255, 255), new Rectangle(0, 0, 1280, 720),
                                                  SpriteEffects.None, 0.9f);
 
-                    m_screen_element_mgr.GetSpriteElement("alphablox").SetEffect(m_piece_effect);
+                    m_screen_element_mgr.GetSpriteElement("alphablox").SetEffect(m_title_edge_effect);
                     m_screen_element_mgr.GetSpriteElement("alphablox").AddFXParam(
                                                           new SpriteElement.SSpriteFXParam("Diffuse",
                                                           SpriteElement.ESpriteFXParamType.TEXTURE2D,
@@ -562,7 +562,7 @@ namespace EvmeRo
                                                  new Color(255, 255, 255, 255), new Rectangle(0, 0, 1280, 720),
                                                  SpriteEffects.None, 0.9f);
 
-                    m_screen_element_mgr.GetSpriteElement("battyblox").SetEffect(m_piece_effect);
+                    m_screen_element_mgr.GetSpriteElement("battyblox").SetEffect(m_title_edge_effect);
                     m_screen_element_mgr.GetSpriteElement("battyblox").AddFXParam(
                                                           new SpriteElement.SSpriteFXParam("Diffuse",
                                                           SpriteElement.ESpriteFXParamType.TEXTURE2D,
@@ -1333,7 +1333,7 @@ namespace EvmeRo
         private Tex2DBlockAnimator m_alpha_gfx;
         private Tex2DBlockAnimator m_batty_gfx;
         private Tex2DBlockAnimator m_save_gfx;
-        private Effect m_piece_effect;
+        private Effect m_title_edge_effect;
 
         private StorageDevice m_storage_device; 
         private int m_advanced_score;

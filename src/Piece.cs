@@ -26,7 +26,7 @@ namespace EvmeRo
 
         public enum ESpecialType { IMMOBILE, TNT, WEIGHT, VEEM, NORMAL, SPECIAL_COUNT, INVALID}
 
-        public delegate void PieceRotated(bool accept, int direction);
+        public delegate void PieceRotated(bool blocked, int direction);
         private PieceRotated m_rotation_cb;
 
         private MainGameplay.ScoreEvent m_score_cb;
@@ -1064,11 +1064,11 @@ namespace EvmeRo
             {
                 foreach (Effect effect in mesh.Effects)
                 {
-                    Vector3 VV = new Vector3(-m_well.Width + 1, Well.VSCALE, -m_well.Height + 1);
+                    Vector3 well_offset = new Vector3(-m_well.Width + 1, Well.VSCALE, -m_well.Height + 1);
                     if (target)
-                        VV = new Vector3(Well.VSCALE, Well.VSCALE, Well.VSCALE);
+                        well_offset = new Vector3(Well.VSCALE, Well.VSCALE, Well.VSCALE);
 
-                    Matrix local_pivot_trans = Matrix.CreateTranslation(m_position.Get() + m_drop.Get() + VV - m_model_pivot.Get());
+                    Matrix local_pivot_trans = Matrix.CreateTranslation(m_position.Get() + m_drop.Get() + well_offset - m_model_pivot.Get());
 
                     effect.Parameters["Scale"].SetValue(new Vector4(1, 1, 1, 1));
 
@@ -1384,20 +1384,20 @@ namespace EvmeRo
 
                         int y1 = m_curr.m_y;
 
-                        int next_after_y = y1 + 1;
+                        int landing_y = y1 + 1;
 
-                        while (!TestOffset(0, next_after_y - y1, 0))
+                        while (!TestOffset(0, landing_y - y1, 0))
                         {
-                            next_after_y++;
+                            landing_y++;
                         }
 
-                        next_after_y--;
+                        landing_y--;
 
-                        m_score_cb((next_after_y - y1) * m_cubes.Count, false);
+                        m_score_cb((landing_y - y1) * m_cubes.Count, false);
 
                         m_drop = new Vector3AnimParam(new Vector3(0),
                             new Vector3(0),
-                            new Vector3(0, ((next_after_y - y1) * Well.VSCALE * 2), 0), 0.25f);
+                            new Vector3(0, ((landing_y - y1) * Well.VSCALE * 2), 0), 0.25f);
                         m_drop.SetDoneCallback(Dropped);
 
                         m_dropped = true;

@@ -364,9 +364,9 @@ namespace EvmeRo
             foreach (var scrim in scrim_depths)
                 ordered_list.Add(scrim);
 
-            var told = from element in ordered_list orderby 1 - element.GetDepth() select element;
+            var sorted = from element in ordered_list orderby 1 - element.GetDepth() select element;
 
-            foreach (ScreenElement element in told)
+            foreach (ScreenElement element in sorted)
             {
                 if (element.GetType() == typeof(SpriteElement))
                 {

@@ -95,10 +95,10 @@ namespace EvmeRo
 			Vector2 scale = m_scale.Get ();
 			Vector2 scaled_dims = scale * m_size.Get ();
 
-			Vector2 center_pos = m_center.Get () - m_size.Get () / 2;
+			Vector2 corner_pos = m_center.Get () - m_size.Get () / 2;
 
 			Matrix scale_matrix = Matrix.CreateScale(new Vector3(scaled_dims.X, scaled_dims.Y, 1));
-			center_pos.Y = 720 - center_pos.Y;
+			corner_pos.Y = 720 - corner_pos.Y;
 
 			Vector4 col = (m_color.Get()).ToVector4 ();
 			col *= m_brightness.Get ();
@@ -110,52 +110,52 @@ namespace EvmeRo
 			float joint_percent_y = 16.0f / m_size.Get ().Y;
 
 			//top verts
-			top_left_verts[0].Position = new Vector3(center_pos.X + (left_start + joint_percent), center_pos.Y - left_start, m_depth.Get());
-			top_left_verts[1].Position = new Vector3(center_pos.X + (left_start + left_start), center_pos.Y - left_start, m_depth.Get());
-			top_left_verts[2].Position = new Vector3(center_pos.X + (left_start + joint_percent), center_pos.Y - joint_percent_y, m_depth.Get());
-			top_left_verts[3].Position = new Vector3(center_pos.X + (left_start + left_start), center_pos.Y - joint_percent_y, m_depth.Get());
+			top_left_verts[0].Position = new Vector3(corner_pos.X + (left_start + joint_percent), corner_pos.Y - left_start, m_depth.Get());
+			top_left_verts[1].Position = new Vector3(corner_pos.X + (left_start + left_start), corner_pos.Y - left_start, m_depth.Get());
+			top_left_verts[2].Position = new Vector3(corner_pos.X + (left_start + joint_percent), corner_pos.Y - joint_percent_y, m_depth.Get());
+			top_left_verts[3].Position = new Vector3(corner_pos.X + (left_start + left_start), corner_pos.Y - joint_percent_y, m_depth.Get());
 
-			top_mid_verts[0].Position = new Vector3(center_pos.X + (right_start - joint_percent), center_pos.Y - left_start, m_depth.Get());
-			top_mid_verts[1].Position = new Vector3(center_pos.X + (left_start + joint_percent), center_pos.Y - left_start, m_depth.Get());
-			top_mid_verts[2].Position = new Vector3(center_pos.X + (right_start - joint_percent), center_pos.Y - joint_percent_y, m_depth.Get());
-			top_mid_verts[3].Position = new Vector3(center_pos.X + (left_start + joint_percent), center_pos.Y - joint_percent_y, m_depth.Get());
+			top_mid_verts[0].Position = new Vector3(corner_pos.X + (right_start - joint_percent), corner_pos.Y - left_start, m_depth.Get());
+			top_mid_verts[1].Position = new Vector3(corner_pos.X + (left_start + joint_percent), corner_pos.Y - left_start, m_depth.Get());
+			top_mid_verts[2].Position = new Vector3(corner_pos.X + (right_start - joint_percent), corner_pos.Y - joint_percent_y, m_depth.Get());
+			top_mid_verts[3].Position = new Vector3(corner_pos.X + (left_start + joint_percent), corner_pos.Y - joint_percent_y, m_depth.Get());
 
-			top_right_verts[0].Position = new Vector3(center_pos.X + (right_start - left_start), center_pos.Y - left_start, m_depth.Get());
-			top_right_verts[1].Position = new Vector3(center_pos.X + (right_start - joint_percent), center_pos.Y - left_start, m_depth.Get());
-			top_right_verts[2].Position = new Vector3(center_pos.X + (right_start - left_start), center_pos.Y - joint_percent_y, m_depth.Get());
-			top_right_verts[3].Position = new Vector3(center_pos.X + (right_start - joint_percent), center_pos.Y - joint_percent_y, m_depth.Get());
+			top_right_verts[0].Position = new Vector3(corner_pos.X + (right_start - left_start), corner_pos.Y - left_start, m_depth.Get());
+			top_right_verts[1].Position = new Vector3(corner_pos.X + (right_start - joint_percent), corner_pos.Y - left_start, m_depth.Get());
+			top_right_verts[2].Position = new Vector3(corner_pos.X + (right_start - left_start), corner_pos.Y - joint_percent_y, m_depth.Get());
+			top_right_verts[3].Position = new Vector3(corner_pos.X + (right_start - joint_percent), corner_pos.Y - joint_percent_y, m_depth.Get());
 
 			//middle verts
-			left_verts[0].Position = new Vector3(center_pos.X + (left_start + joint_percent), center_pos.Y - (left_start + joint_percent_y), m_depth.Get());
-			left_verts[1].Position = new Vector3(center_pos.X + (left_start + left_start), center_pos.Y - (left_start + joint_percent_y), m_depth.Get());
-			left_verts[2].Position = new Vector3(center_pos.X + (left_start + joint_percent), center_pos.Y - (right_start - joint_percent_y), m_depth.Get());
-			left_verts[3].Position = new Vector3(center_pos.X + (left_start + left_start), center_pos.Y - (right_start - joint_percent_y), m_depth.Get());
+			left_verts[0].Position = new Vector3(corner_pos.X + (left_start + joint_percent), corner_pos.Y - (left_start + joint_percent_y), m_depth.Get());
+			left_verts[1].Position = new Vector3(corner_pos.X + (left_start + left_start), corner_pos.Y - (left_start + joint_percent_y), m_depth.Get());
+			left_verts[2].Position = new Vector3(corner_pos.X + (left_start + joint_percent), corner_pos.Y - (right_start - joint_percent_y), m_depth.Get());
+			left_verts[3].Position = new Vector3(corner_pos.X + (left_start + left_start), corner_pos.Y - (right_start - joint_percent_y), m_depth.Get());
 
-			center_verts[0].Position = new Vector3(center_pos.X + (right_start - joint_percent), center_pos.Y - (left_start + joint_percent_y), m_depth.Get());
-			center_verts[1].Position = new Vector3(center_pos.X + (left_start + joint_percent), center_pos.Y - (left_start + joint_percent_y), m_depth.Get());
-			center_verts[2].Position = new Vector3(center_pos.X + (right_start - joint_percent), center_pos.Y - (right_start - joint_percent_y), m_depth.Get());
-			center_verts[3].Position = new Vector3(center_pos.X + (left_start + joint_percent), center_pos.Y - (right_start - joint_percent_y), m_depth.Get());
+			center_verts[0].Position = new Vector3(corner_pos.X + (right_start - joint_percent), corner_pos.Y - (left_start + joint_percent_y), m_depth.Get());
+			center_verts[1].Position = new Vector3(corner_pos.X + (left_start + joint_percent), corner_pos.Y - (left_start + joint_percent_y), m_depth.Get());
+			center_verts[2].Position = new Vector3(corner_pos.X + (right_start - joint_percent), corner_pos.Y - (right_start - joint_percent_y), m_depth.Get());
+			center_verts[3].Position = new Vector3(corner_pos.X + (left_start + joint_percent), corner_pos.Y - (right_start - joint_percent_y), m_depth.Get());
 
-			right_verts[0].Position = new Vector3(center_pos.X + (right_start - left_start), center_pos.Y - (left_start + joint_percent_y), m_depth.Get());
-			right_verts[1].Position = new Vector3(center_pos.X + (right_start - joint_percent), center_pos.Y - (left_start + joint_percent_y), m_depth.Get());
-			right_verts[2].Position = new Vector3(center_pos.X + (right_start - left_start), center_pos.Y - (right_start - joint_percent_y), m_depth.Get());
-			right_verts[3].Position = new Vector3(center_pos.X + (right_start - joint_percent), center_pos.Y - (right_start - joint_percent_y), m_depth.Get());
+			right_verts[0].Position = new Vector3(corner_pos.X + (right_start - left_start), corner_pos.Y - (left_start + joint_percent_y), m_depth.Get());
+			right_verts[1].Position = new Vector3(corner_pos.X + (right_start - joint_percent), corner_pos.Y - (left_start + joint_percent_y), m_depth.Get());
+			right_verts[2].Position = new Vector3(corner_pos.X + (right_start - left_start), corner_pos.Y - (right_start - joint_percent_y), m_depth.Get());
+			right_verts[3].Position = new Vector3(corner_pos.X + (right_start - joint_percent), corner_pos.Y - (right_start - joint_percent_y), m_depth.Get());
 
 			//bottom verts
-			bot_left_verts[0].Position = new Vector3(center_pos.X + (left_start + joint_percent), center_pos.Y - (right_start - joint_percent_y), m_depth.Get());
-			bot_left_verts[1].Position = new Vector3(center_pos.X + (left_start + left_start), center_pos.Y - (right_start - joint_percent_y), m_depth.Get());
-			bot_left_verts[2].Position = new Vector3(center_pos.X + (left_start + joint_percent), center_pos.Y - (right_start - left_start), m_depth.Get());
-			bot_left_verts[3].Position = new Vector3(center_pos.X + (left_start + left_start), center_pos.Y - (right_start - left_start), m_depth.Get());
+			bot_left_verts[0].Position = new Vector3(corner_pos.X + (left_start + joint_percent), corner_pos.Y - (right_start - joint_percent_y), m_depth.Get());
+			bot_left_verts[1].Position = new Vector3(corner_pos.X + (left_start + left_start), corner_pos.Y - (right_start - joint_percent_y), m_depth.Get());
+			bot_left_verts[2].Position = new Vector3(corner_pos.X + (left_start + joint_percent), corner_pos.Y - (right_start - left_start), m_depth.Get());
+			bot_left_verts[3].Position = new Vector3(corner_pos.X + (left_start + left_start), corner_pos.Y - (right_start - left_start), m_depth.Get());
 
-			bot_mid_verts[0].Position = new Vector3(center_pos.X + (right_start - joint_percent), center_pos.Y - (right_start - joint_percent_y), m_depth.Get());
-			bot_mid_verts[1].Position = new Vector3(center_pos.X + (left_start + joint_percent), center_pos.Y - (right_start - joint_percent_y), m_depth.Get());
-			bot_mid_verts[2].Position = new Vector3(center_pos.X + (right_start - joint_percent), center_pos.Y - (right_start - left_start), m_depth.Get());
-			bot_mid_verts[3].Position = new Vector3(center_pos.X + (left_start + joint_percent), center_pos.Y - (right_start - left_start), m_depth.Get());
+			bot_mid_verts[0].Position = new Vector3(corner_pos.X + (right_start - joint_percent), corner_pos.Y - (right_start - joint_percent_y), m_depth.Get());
+			bot_mid_verts[1].Position = new Vector3(corner_pos.X + (left_start + joint_percent), corner_pos.Y - (right_start - joint_percent_y), m_depth.Get());
+			bot_mid_verts[2].Position = new Vector3(corner_pos.X + (right_start - joint_percent), corner_pos.Y - (right_start - left_start), m_depth.Get());
+			bot_mid_verts[3].Position = new Vector3(corner_pos.X + (left_start + joint_percent), corner_pos.Y - (right_start - left_start), m_depth.Get());
 
-			bot_right_verts[0].Position = new Vector3(center_pos.X + (right_start - left_start), center_pos.Y - (right_start - joint_percent_y), m_depth.Get());
-			bot_right_verts[1].Position = new Vector3(center_pos.X + (right_start - joint_percent), center_pos.Y - (right_start - joint_percent_y), m_depth.Get());
-			bot_right_verts[2].Position = new Vector3(center_pos.X + (right_start - left_start), center_pos.Y - (right_start - left_start), m_depth.Get());
-			bot_right_verts[3].Position = new Vector3(center_pos.X + (right_start - joint_percent), center_pos.Y - (right_start - left_start), m_depth.Get());
+			bot_right_verts[0].Position = new Vector3(corner_pos.X + (right_start - left_start), corner_pos.Y - (right_start - joint_percent_y), m_depth.Get());
+			bot_right_verts[1].Position = new Vector3(corner_pos.X + (right_start - joint_percent), corner_pos.Y - (right_start - joint_percent_y), m_depth.Get());
+			bot_right_verts[2].Position = new Vector3(corner_pos.X + (right_start - left_start), corner_pos.Y - (right_start - left_start), m_depth.Get());
+			bot_right_verts[3].Position = new Vector3(corner_pos.X + (right_start - joint_percent), corner_pos.Y - (right_start - left_start), m_depth.Get());
 
 			//set colors
 			top_left_verts[0].Color = (top_left_verts[1].Color = (top_left_verts[2].Color = (top_left_verts[3].Color = new Color(col))));
@@ -216,8 +216,8 @@ namespace EvmeRo
 			bot_right_verts[2].TextureCoordinate = new Vector2(1.0f, 1.0f);
 			bot_right_verts[3].TextureCoordinate = new Vector2(0.75f, 1.0f);
 
-			Matrix ma = Matrix.CreateTranslation(new Vector3(-center_pos.X, -center_pos.Y, 0));
-			Matrix mb = Matrix.CreateTranslation(new Vector3(center_pos.X, center_pos.Y, 0));
+			Matrix ma = Matrix.CreateTranslation(new Vector3(-corner_pos.X, -corner_pos.Y, 0));
+			Matrix mb = Matrix.CreateTranslation(new Vector3(corner_pos.X, corner_pos.Y, 0));
 			Matrix mc = Matrix.CreateRotationZ(m_rot.Get ());
 			Matrix md = Matrix.CreateScale(inv_viewport);
 

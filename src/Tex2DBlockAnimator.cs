@@ -90,12 +90,12 @@ namespace EvmeRo
 
 
             // need a camera to see the crap
-            Vector3 at_to   = new Vector3(m_map.Width / 2f, 
+            Vector3 eye   = new Vector3(m_map.Width / 2f, 
                                   -m_map.Height / 2f, m_map.Width * 1.09375f);
-            Vector3 at_from = new Vector3(m_map.Width / 2f, 
+            Vector3 at = new Vector3(m_map.Width / 2f, 
                                   -m_map.Height / 2f, 1.001f);
 
-            m_camera = new Camera(at_to, at_from);
+            m_camera = new Camera(eye, at);
 
             m_camera.Projection = Matrix.CreatePerspectiveFieldOfView(
                 MathHelper.ToRadians(60.0f), 1f, .1f, 100.0f);

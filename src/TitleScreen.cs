@@ -159,22 +159,22 @@ namespace EvmeRo
                 new Rectangle(0, 0, 1280, 720), SpriteEffects.None, 0.999f);
 
 
-            float font_width = 80.0f;
-            float btn_width = 384.0f;
+            float row_height = 80.0f;
+            float menu_origin = 384.0f;
 
             se.CreateSpriteElement("title1", "white",
-                new Vector2(btn_width, btn_width + font_width), 0.996f);
+                new Vector2(menu_origin, menu_origin + row_height), 0.996f);
             se.GetSpriteElement("title1").SetScale(new Vector2(16.0f, 2.0f));
             se.GetSpriteElement("title1").SetColor(new Color(0, 0, 0, 160));
-            se.CreateTextElement("title1", "tsbb48", "New Game", new Vector2(btn_width + 66.0f, btn_width + font_width + 8.0f), new Vector2(0.7f, 0.7f), new Vector2(0.5f, 0.5f), 0.0f,
+            se.CreateTextElement("title1", "tsbb48", "New Game", new Vector2(menu_origin + 66.0f, menu_origin + row_height + 8.0f), new Vector2(0.7f, 0.7f), new Vector2(0.5f, 0.5f), 0.0f,
                 new Color(0, 255, 0, 255), new Rectangle(0, 0, 1280, 720), SpriteEffects.None, 0.995f, true);
             se.GetSpriteElement("title1").Update(new GameTime());
 
             se.CreateSpriteElement("title2", "white",
-                new Vector2(btn_width, btn_width + (font_width * 2)), 0.994f);
+                new Vector2(menu_origin, menu_origin + (row_height * 2)), 0.994f);
             se.GetSpriteElement("title2").SetScale(new Vector2(16.0f, 2.0f));
             se.GetSpriteElement("title2").SetColor(new Color(0, 0, 0, 160));
-            se.CreateTextElement("title2", "tsbb48", "Advanced", new Vector2(btn_width + 56.0f, btn_width + (font_width * 2) + 8.0f), new Vector2(0.71f, 0.71f), new Vector2(0.5f, 0.5f), 0.0f,
+            se.CreateTextElement("title2", "tsbb48", "Advanced", new Vector2(menu_origin + 56.0f, menu_origin + (row_height * 2) + 8.0f), new Vector2(0.71f, 0.71f), new Vector2(0.5f, 0.5f), 0.0f,
                 new Color(0, 255, 0, 255), new Rectangle(0, 0, 1280, 720), SpriteEffects.None, 0.993f, true);
             se.GetSpriteElement("title2").Update(new GameTime());
 
@@ -182,7 +182,7 @@ namespace EvmeRo
             {
                 // apply red tint
                 se.CreateSpriteElement("title2trial", "white",
-                    new Vector2(btn_width, btn_width + (font_width * 2)), 0.991f);
+                    new Vector2(menu_origin, menu_origin + (row_height * 2)), 0.991f);
                 se.GetSpriteElement("title2trial").SetScale(new Vector2(16.0f, 2.0f));
                 se.GetSpriteElement("title2trial").SetColor(new Color(32, 0, 0, 128));
                 se.GetSpriteElement("title2trial").Update(new GameTime());
@@ -191,15 +191,15 @@ namespace EvmeRo
             UpdateBuyAllowed();
 
             se.CreateSpriteElement("title3", "white",
-                new Vector2(btn_width, btn_width + (font_width * 3)), 0.994f);
+                new Vector2(menu_origin, menu_origin + (row_height * 3)), 0.994f);
             se.GetSpriteElement("title3").SetScale(new Vector2(16.0f, 2.0f));
             se.GetSpriteElement("title3").SetColor(new Color(0, 0, 0, 160));
-            se.CreateTextElement("title3", "tsbb48", "Exit", new Vector2(btn_width + 160.0f, btn_width + (font_width * 3)), new Vector2(0.9f, 0.9f), new Vector2(0.5f, 0.5f), 0.0f,
+            se.CreateTextElement("title3", "tsbb48", "Exit", new Vector2(menu_origin + 160.0f, menu_origin + (row_height * 3)), new Vector2(0.9f, 0.9f), new Vector2(0.5f, 0.5f), 0.0f,
                 new Color(0, 255, 0, 255), new Rectangle(0, 0, 1280, 720), SpriteEffects.None, 0.993f, true);
             se.GetSpriteElement("title3").Update(new GameTime());
 
             se.CreateSpriteElement("title_highlight", "title_highlight",
-                new Vector2(btn_width, btn_width + font_width), 0.9f);
+                new Vector2(menu_origin, menu_origin + row_height), 0.9f);
             se.GetSpriteElement("title_highlight").SetColor(new Color(255, 255, 255, 192));
             se.GetSpriteElement("title_highlight").Update(new GameTime());
 
