@@ -204,7 +204,7 @@ namespace EvmeRo {
               m_num_sets 		= m_data_reader.ReadElementContentAsInt(); 
               m_level_sets		= new List<List<Piece.EPieceType>> ( m_num_sets ); 
               for( int i = 0 ; i < m_num_sets; i++ ) {
-                m_level_sets.Add( new List<Piece.EPieceType>( 23 ) );
+                m_level_sets.Add( new List<Piece.EPieceType>( (int)Piece.EPieceType.PIECE_COUNT ) );
               }
               state++;
             }

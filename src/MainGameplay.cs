@@ -409,7 +409,7 @@ if (!m_demo_mode) {
 
 			bool invalid;
 			do {
-				Piece.EPieceType type = (Piece.EPieceType)(m_random.Next() % 23);
+				Piece.EPieceType type = (Piece.EPieceType)(m_random.Next() % (int)Piece.EPieceType.PIECE_COUNT);
 				Piece.ESpecialType special = Piece.ESpecialType.NORMAL;
 				int special_roll = m_random.Next() % 100;
 				if (special_roll > 95 && m_options.GetInfWeighted()) {
@@ -434,7 +434,7 @@ if (!m_demo_mode) {
 			m_well.RegisterPiece(m_piece);
 
 			do {
-				Piece.EPieceType type = (Piece.EPieceType)(m_random.Next() % 23);
+				Piece.EPieceType type = (Piece.EPieceType)(m_random.Next() % (int)Piece.EPieceType.PIECE_COUNT);
 				Piece.ESpecialType special = Piece.ESpecialType.NORMAL;
 				int special_roll = m_random.Next() % 100;
 				if (special_roll > 95) { 
@@ -495,12 +495,10 @@ if (!m_demo_mode) {
 				m_se_mgr.GetSpriteElement("wellwobble").AddFXParam(new SpriteElement.SSpriteFXParam("NoiseUVTile", SpriteElement.ESpriteFXParamType.FLOAT3, new Vector3(2.0f, 2.0f, 1.0f)));
 				m_se_mgr.GetSpriteElement("wellwobble").AddFXParam(new SpriteElement.SSpriteFXParam("NoiseScale", SpriteElement.ESpriteFXParamType.FLOAT2, new Vector2(0.03f, 0.03f)));
 				m_se_mgr.GetSpriteElement("wellwobble").AddFXParam(new SpriteElement.SSpriteFXParam("NoiseBottomTop", SpriteElement.ESpriteFXParamType.FLOAT2, new Vector2(1.0f, 1.0f)));
-				m_se_mgr.GetSpriteElement("wellwobble").AddFXParam(new SpriteElement.SSpriteFXParam("Noise", SpriteElement.ESpriteFXParamType.TEXTURE3D, (Texture3D)m_content.Load<Texture3D>("NoiseVolume")));
+				m_se_mgr.GetSpriteElement("wellwobble").AddFXParam(new SpriteElement.SSpriteFXParam("Noise", SpriteElement.ESpriteFXParamType.TEXTURE3D, m_content.Load<Texture3D>("NoiseVolume")));
 
-				byte g = 128;
-				well_tint.G = g;
-				byte r = g;
-				well_tint.R = r;
+				well_tint.G = 128;
+				well_tint.R = 128;
 				break;
 			case LevelData.EWellEffect.RADIOACTIVE:
 				m_well_clear_color = new Color(0, 0, 0, 204);
@@ -520,13 +518,11 @@ if (!m_demo_mode) {
 				m_se_mgr.GetSpriteElement("wellwobble").AddFXParam(new SpriteElement.SSpriteFXParam("NoiseUVTile", SpriteElement.ESpriteFXParamType.FLOAT3, new Vector3(4.0f, 4.0f, 4.0f)));
 				m_se_mgr.GetSpriteElement("wellwobble").AddFXParam(new SpriteElement.SSpriteFXParam("NoiseScale", SpriteElement.ESpriteFXParamType.FLOAT2, new Vector2(0.05f, 0.05f)));
 				m_se_mgr.GetSpriteElement("wellwobble").AddFXParam(new SpriteElement.SSpriteFXParam("NoiseBottomTop", SpriteElement.ESpriteFXParamType.FLOAT2, new Vector2(1.0f, 1.0f)));
-				m_se_mgr.GetSpriteElement("wellwobble").AddFXParam(new SpriteElement.SSpriteFXParam("Noise", SpriteElement.ESpriteFXParamType.TEXTURE3D, (Texture3D)m_content.Load<Texture3D>("NoiseVolume")));
+				m_se_mgr.GetSpriteElement("wellwobble").AddFXParam(new SpriteElement.SSpriteFXParam("Noise", SpriteElement.ESpriteFXParamType.TEXTURE3D, m_content.Load<Texture3D>("NoiseVolume")));
 
 
-				byte b = 0;
-				well_tint.B = b;
-				r = b;
-				well_tint.R = r;
+				well_tint.B = 0;
+				well_tint.R = 0;
 				m_se_mgr.CreateSpriteElement("visualizer", "radioactive",
 												layout.m_well.m_item.m_pos, layout.m_well.m_item.m_scale, new Vector2(0.0f, 0.0f), 0.0f,
 												well_tint, new Rectangle(0, 0, 1280, 720), SpriteEffects.None, 0.6f);
@@ -577,8 +573,8 @@ if (!m_demo_mode) {
 				noisysprite.AddFXParam(new SpriteElement.SSpriteFXParam("NoiseScale", SpriteElement.ESpriteFXParamType.FLOAT2, new Vector2(0.04f, 0.4f)));
 				noisysprite.AddFXParam(new SpriteElement.SSpriteFXParam("NoiseBottomTop", SpriteElement.ESpriteFXParamType.FLOAT2, new Vector2(1.0f, 1.0f)));
 				noisysprite.AddFXParam(new SpriteElement.SSpriteFXParam("NoiseBottomCutoff", SpriteElement.ESpriteFXParamType.FLOAT, 0.6f));
-				noisysprite.AddFXParam(new SpriteElement.SSpriteFXParam("Noise", SpriteElement.ESpriteFXParamType.TEXTURE3D, (Texture3D)m_content.Load<Texture3D>("NoiseVolume")));
-				noisysprite.AddFXParam(new SpriteElement.SSpriteFXParam("NoiseAtten", SpriteElement.ESpriteFXParamType.TEXTURE2D, (Texture2D)m_content.Load<Texture2D>("HorizonAtten")));
+				noisysprite.AddFXParam(new SpriteElement.SSpriteFXParam("Noise", SpriteElement.ESpriteFXParamType.TEXTURE3D, m_content.Load<Texture3D>("NoiseVolume")));
+				noisysprite.AddFXParam(new SpriteElement.SSpriteFXParam("NoiseAtten", SpriteElement.ESpriteFXParamType.TEXTURE2D, m_content.Load<Texture2D>("HorizonAtten")));
 
 				m_se_mgr.CreateSpriteElement("piece", m_sprite_piece_target,
 												layout.m_well.m_item.m_pos, layout.m_well.m_item.m_scale * 2.0f, new Vector2(0.0f, 0.0f), 0.0f,
@@ -595,7 +591,7 @@ if (!m_demo_mode) {
 				m_se_mgr.CreateSpriteElement("visualizer", "visualizer0",
 												layout.m_well.m_item.m_pos, layout.m_well.m_item.m_scale * 2.0f, new Vector2(0.0f, 0.0f), 0.0f,
 												well_tint, new Rectangle(0, 0, 1280, 720), SpriteEffects.None, 0.6f);
-				m_se_mgr.GetSpriteElement("visualizer").AddFXParam(new SpriteElement.SSpriteFXParam("Palette", SpriteElement.ESpriteFXParamType.TEXTURE2D, (Texture2D)m_content.Load<Texture2D>("cycle0")));
+				m_se_mgr.GetSpriteElement("visualizer").AddFXParam(new SpriteElement.SSpriteFXParam("Palette", SpriteElement.ESpriteFXParamType.TEXTURE2D, m_content.Load<Texture2D>("cycle0")));
 				m_se_mgr.GetSpriteElement("visualizer").SetTimeScale(1.0f / 4.0f);
 
 				Effect visualizer = m_content.Load<Effect>("visualizer");
@@ -614,14 +610,14 @@ if (!m_demo_mode) {
 												layout.m_well.m_item.m_pos, layout.m_well.m_item.m_scale, new Vector2(0.0f, 0.0f), 0.0f,
 												new Color(255, 255, 255, 255), new Rectangle(0, 0, 1280, 720), SpriteEffects.None, 0.51f);
 				m_se_mgr.GetSpriteElement("wellbase").SetEffect(m_content.Load<Effect>("lutsprite"));
-				m_se_mgr.GetSpriteElement("wellbase").AddFXParam(new SpriteElement.SSpriteFXParam("LutMap", SpriteElement.ESpriteFXParamType.TEXTURE2D, (Texture2D)m_content.Load<Texture2D>("lut_saturate")));
+				m_se_mgr.GetSpriteElement("wellbase").AddFXParam(new SpriteElement.SSpriteFXParam("LutMap", SpriteElement.ESpriteFXParamType.TEXTURE2D, m_content.Load<Texture2D>("lut_saturate")));
 				m_se_mgr.GetSpriteElement("wellbase").AddFXParam(new SpriteElement.SSpriteFXParam("Diffuse", SpriteElement.ESpriteFXParamType.TEXTURE2D, m_sprite_well_target));
 
 
 				m_se_mgr.CreateSpriteElement("visualizer", "visualizer0",
 												layout.m_well.m_item.m_pos, layout.m_well.m_item.m_scale, new Vector2(0.0f, 0.0f), 0.0f,
 												well_tint, new Rectangle(0, 0, 1280, 720), SpriteEffects.None, 0.5f);
-				m_se_mgr.GetSpriteElement("visualizer").AddFXParam(new SpriteElement.SSpriteFXParam("Palette", SpriteElement.ESpriteFXParamType.TEXTURE2D, (Texture2D)m_content.Load<Texture2D>("cycle0")));
+				m_se_mgr.GetSpriteElement("visualizer").AddFXParam(new SpriteElement.SSpriteFXParam("Palette", SpriteElement.ESpriteFXParamType.TEXTURE2D, m_content.Load<Texture2D>("cycle0")));
 				m_se_mgr.GetSpriteElement("visualizer").SetTimeScale(1.0f / 4.0f);
 
 				Effect visualizer2 = m_content.Load<Effect>("visualizer");
@@ -1312,8 +1308,8 @@ if (!m_demo_mode) {
 			if(m_well != null)
 			{
 				float depth = m_level_data.GetWellDepth();
-				Vector3 pos = new Vector3(0.0f, -2.0f * depth + depth + (float)(m_well.Depth - m_well.GetMinSlab()) * 2.0f, (2.25f / 4.0f) * m_level_data.GetWellDepth());
-				Vector3 tar = new Vector3(0.0f, -2.0f * depth + (float)(m_well.Depth - m_well.GetMinSlab()) * 2.0f, 0.0f);
+				Vector3 pos = new Vector3(0.0f, -2.0f * depth + depth + (m_well.Depth - m_well.GetMinSlab()) * 2.0f, (2.25f / 4.0f) * m_level_data.GetWellDepth());
+				Vector3 tar = new Vector3(0.0f, -2.0f * depth + (m_well.Depth - m_well.GetMinSlab()) * 2.0f, 0.0f);
 				m_mini_camera.LookAt(pos, tar);
 			}
 			m_mini_camera.Update(time, m_sprite_mini_well_target);
@@ -1367,7 +1363,7 @@ if (!m_demo_mode) {
 
 					bool invalid;	
 					do {
-						Piece.EPieceType type = (Piece.EPieceType)(m_random.Next() % 23);
+						Piece.EPieceType type = (Piece.EPieceType)(m_random.Next() % (int)Piece.EPieceType.PIECE_COUNT);
 						Piece.ESpecialType special = Piece.ESpecialType.NORMAL;
 						int special_roll = m_random.Next() % 100;
 						if (special_roll > 95 && m_options.GetInfWeighted()) {

@@ -285,7 +285,7 @@ namespace EvmeRo
             // inc texture index in data
             int index = m_options.GetBlockTextureIndex();
             index++;
-            if ( index == 7 )
+            if ( index == m_options.GetNumBlockTextures() )
             {
                 index = 0;
             }
@@ -306,7 +306,7 @@ namespace EvmeRo
             index--;
             if ( index < 0 )
             {
-                index = 6;
+                index = m_options.GetNumBlockTextures() - 1;
             }
             m_options.SetBlockTexture( index );
 
@@ -324,7 +324,7 @@ namespace EvmeRo
             // inc tint index in data
             int index = m_options.GetBlockTintIndex();
             index++;
-            if ( index == 11 )
+            if ( index == m_options.GetNumBlockTints() )
             {
                 index = 0;
             }
@@ -345,7 +345,7 @@ namespace EvmeRo
             index--;
             if ( index < 0 )
             {
-                index = 10;
+                index = m_options.GetNumBlockTints() - 1;
             }
             m_options.SetBlockTint( index );
 

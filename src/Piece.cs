@@ -1095,12 +1095,11 @@ namespace EvmeRo
                         baked = baked * temp;
                     }
 
-                    Matrix baked_rot = baked;
 
 
-                    effect.Parameters["matWorldView"].SetValue(baked_rot * local_pivot_trans * wv);
-                    effect.Parameters["matView"].SetValue(baked_rot * local_pivot_trans * view);
-                    effect.Parameters["Transform"].SetValue(baked_rot * local_pivot_trans * wvp);
+                    effect.Parameters["matWorldView"].SetValue(baked * local_pivot_trans * wv);
+                    effect.Parameters["matView"].SetValue(baked * local_pivot_trans * view);
+                    effect.Parameters["Transform"].SetValue(baked * local_pivot_trans * wvp);
 
 
                     if (m_special == ESpecialType.IMMOBILE)

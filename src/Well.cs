@@ -52,7 +52,7 @@ namespace EvmeRo
             m_piece = null;
 
             m_slicing = false;
-            m_slice_min = (int)(depth + 1);
+            m_slice_min = depth + 1;
             m_slice_axis = 0;
             m_slice = 0;
 
@@ -179,7 +179,7 @@ namespace EvmeRo
             m_mini_colors = new Color[width*depth*height];
             m_fixed = new bool[width*depth*height];
             
-            for(i=0; i < (int)(width*depth*height); i++) {
+            for(i=0; i < width*depth*height; i++) {
                 m_preview[i] = false;
                 m_fixed[i] = false;
             }
@@ -263,7 +263,7 @@ namespace EvmeRo
             }
 
             // Now the wireframe outline well.
-            m_num_walls = (int)width*(int)depth*12+(int)height*(int)depth*12+(int)width*(int)height*6;
+            m_num_walls = width*depth*12+height*depth*12+width*height*6;
             m_walls = new UberVertex[m_num_walls];
             i=0;
             {
